@@ -18,7 +18,8 @@ namespace ShieldSledding
         CombatHit,
         TooSlow,
         Stuck,
-        Exhausted
+        Exhausted,
+        ActivationReversal
     }
 
     /// <summary>

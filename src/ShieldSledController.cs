@@ -184,7 +184,7 @@ internal sealed class ShieldSledController
 
         if (IsArmed || IsSledding)
         {
-            ShieldSledVisual.Update(player, visible: true, settle: IsSledding);
+            ShieldSledVisual.Update(player, active: true, sledding: IsSledding);
         }
 
         if (IsSledding)
@@ -192,7 +192,7 @@ internal sealed class ShieldSledController
             _stats.Update(player, CurrentSpeed);
             _effects.Update(player, CurrentSpeed, SteerAxis);
             _audio.Update(player, CurrentSpeed);
-            _sync.WriteLocalState(player, active: true, speedMs: CurrentSpeed);
+            _sync.WriteLocalState(player, active: true, speed: CurrentSpeed);
         }
         else
         {
@@ -200,11 +200,11 @@ internal sealed class ShieldSledController
             _audio.Update(player, 0f);
             if (IsArmed)
             {
-                _sync.WriteLocalState(player, active: true, speedMs: 0f);
+                _sync.WriteLocalState(player, active: true, speed: 0f);
             }
             else
             {
-                _sync.WriteLocalState(player, active: false, speedMs: 0f);
+                _sync.WriteLocalState(player, active: false, speed: 0f);
             }
         }
 
@@ -302,7 +302,7 @@ internal sealed class ShieldSledController
 
         _durability.Tick(player, shield, result);
         _collision.Tick(player, shield, result);
-        _sync.WriteLocalState(player, active: true, speedMs: CurrentSpeed);
+        _sync.WriteLocalState(player, active: true, speed: CurrentSpeed);
 
         // Landings are detected by comparing against the previous tick's grounded flag.
         // _wasOnGround is also written by UpdateArmedState, so both paths share one edge detector.
@@ -1626,7 +1626,7 @@ internal sealed class ShieldSledController
 
         // Written on every end, including a plain disarm, so remote players stop drawing the sled
         // right away.
-        _sync.WriteLocalState(player, active: false, speedMs: 0f);
+        _sync.WriteLocalState(player, active: false, speed: 0f);
     }
 
     private bool WithinJumpWindow()

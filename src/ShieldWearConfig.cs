@@ -111,7 +111,7 @@ internal static class ShieldWearConfig {
                 "ShieldWear",
                 prefab,
                 defaultWear,
-                null);
+                (ConfigDescription)null);
 
             // Approximate comparison avoids float round-trip mismatches from the config text.
             if (Mathf.Approximately(entry.Value, legacyDefault)) {
@@ -156,7 +156,7 @@ internal static class ShieldWearConfig {
     /// </summary>
     private static void MigrateWearIfPreviousDefault(ConfigFile config, string prefab, float previousDefault) {
         float currentDefault = GetDefaultWear(prefab);
-        ConfigEntry<float> entry = config.Bind<float>("ShieldWear", prefab, currentDefault, null);
+        ConfigEntry<float> entry = config.Bind<float>("ShieldWear", prefab, currentDefault, (ConfigDescription)null);
         if (Mathf.Approximately(entry.Value, previousDefault)) {
             entry.Value = currentDefault;
         }
