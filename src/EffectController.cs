@@ -174,6 +174,9 @@ internal sealed class EffectController
 
     internal void ShakeCamera(float strength)
     {
+        var gameCamera = GameCamera.instance;
+        if (gameCamera != null)
+            gameCamera.m_shakeIntensity += strength;
     }
 
     private void EnsureLocalParticles(Player player)
@@ -365,6 +368,26 @@ internal sealed class EffectController
 
     private void UpdateCamera(Player player, float speed, float steerX)
     {
+        var gameCamera = GameCamera.instance;
+        if (gameCamera == null || !Utility.IsLocalPlayer(player))
+            return;
+
+        // The FOV widens with speed and reaches SpeedFovIncrease at the shield's speed cap.
+        var cap = ShieldSpeedRegistry.GetMaxSpeed(player, ShieldSledController.Instance?.LockedShield);
+        _fovOffset = cap > 0f ? ConfigManager.SpeedFovIncrease.Value * Mathf.Clamp01(speed / cap) : 0f;
+        if (_fovOffset > 0f)
+        {
+            gameCamera.SetTempFOV(gameCamera.m_fov + _fovOffset);
+            _tempFovActive = true;
+        }
+        else
+        {
+            ClearTempFov(gameCamera);
+        }
+
+        // The roll goes on top of the pose the camera set this frame, so it is gone once the ride
+        // stops applying it.
+        gameCamera.transform.rotation *= Quaternion.Euler(0f, 0f, -steerX * ConfigManager.CameraTiltStrength.Value);
     }
 
     private void ClearTempFov(GameCamera gameCamera)

@@ -24,12 +24,21 @@ internal static class GhostReplaySystem
 
     internal static void RecordFrame(Player player)
     {
+        Frames.Add(new GhostFrame
+        {
+            Position = player.transform.position,
+            Rotation = player.transform.rotation,
+            Time = Time.time - _sessionStart
+        });
     }
 
+    /// <summary>
+    /// Ending a session plays the finished run back before its frames are discarded.
+    /// </summary>
     internal static void EndSession()
     {
+        SpawnGhostPlayback();
         Frames.Clear();
-        DestroyGhost();
     }
 
     private static void SpawnGhostPlayback()

@@ -7,6 +7,10 @@ namespace ShieldSledding
     internal sealed class StatsTracker
     {
         private Vector3 _lastPos;
+        private Vector3 _takeoffPos;
+        private float _distance;
+        private float _maxSpeed;
+        private float _longestJump;
         /// <summary>
         /// True while airborne; set by a jump or leaving the ground, cleared on landing.
         /// </summary>
@@ -16,6 +20,9 @@ namespace ShieldSledding
         {
             _lastPos = player != null ? player.transform.position : Vector3.zero;
             _trackingAir = false;
+            _distance = 0f;
+            _maxSpeed = 0f;
+            _longestJump = 0f;
         }
 
         internal void Update(Player player, float speed)
@@ -23,19 +30,24 @@ namespace ShieldSledding
             if (player == null) return;
 
             // Position is refreshed every frame whether or not the player is airborne.
-            _lastPos = player.transform.position;
+            Vector3 pos = player.transform.position;
+            _distance += Vector3.Distance(_lastPos, pos);
+            _lastPos = pos;
+            _maxSpeed = Mathf.Max(_maxSpeed, speed);
 
             if (!player.IsOnGround())
             {
                 if (!_trackingAir)
                 {
                     _trackingAir = true;
+                    _takeoffPos = pos;
                 }
             }
             else if (_trackingAir)
             {
                 // Landed.
                 _trackingAir = false;
+                RecordJump(pos);
             }
 
             // Records one replay frame per update call during a run.
@@ -46,6 +58,7 @@ namespace ShieldSledding
         {
             if (player == null) return;
             _trackingAir = true;
+            _takeoffPos = player.transform.position;
         }
 
         internal void OnLanding(Player player, float impact)
@@ -55,11 +68,31 @@ namespace ShieldSledding
             if (_trackingAir)
             {
                 _trackingAir = false;
+                RecordJump(player.transform.position);
             }
+        }
+
+        /// <summary>
+        /// A jump's length is the ground distance from take-off to landing.
+        /// </summary>
+        private void RecordJump(Vector3 landing)
+        {
+            Vector3 flat = landing - _takeoffPos;
+            flat.y = 0f;
+            _longestJump = Mathf.Max(_longestJump, flat.magnitude);
         }
 
         internal void End(Player player)
         {
+            var record = new SledRunRecord
+            {
+                Distance = _distance,
+                MaxSpeed = _maxSpeed,
+                LongestJump = _longestJump,
+                TimestampUtc = System.DateTime.UtcNow.ToString("o")
+            };
+            RecordsManager.SaveRun(record);
+            LeaderboardManager.Submit(record);
         }
     }
 }

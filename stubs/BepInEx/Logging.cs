@@ -21,7 +21,7 @@ namespace BepInEx.Logging
         public void Log(LogLevel level, object data)
         {
             string text = data?.ToString() ?? string.Empty;
-            Console.Out.WriteLine($"[{level}:{SourceName}] {text}");
+            System.Console.Out.WriteLine($"[{level}:{SourceName}] {text}");
             Logged?.Invoke(level, SourceName, text);
         }
 

@@ -123,7 +123,12 @@ namespace UnityEngine
         {
             if (activeSelfValue == value) return;
             activeSelfValue = value;
-            foreach (Behaviour b in GetComponentsInChildren<Behaviour>(true)) b.SendMessageByName(value ? "OnEnable" : "OnDisable");
+            foreach (Behaviour b in GetComponentsInChildren<Behaviour>(true))
+            {
+                // An object that was never active runs its pending Awake when it first becomes active.
+                if (value && b is MonoBehaviour mb && !mb.awoken && b.gameObject.activeInHierarchy) b.SendMessageByName("Awake");
+                b.SendMessageByName(value ? "OnEnable" : "OnDisable");
+            }
         }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
@@ -306,8 +311,10 @@ namespace UnityEngine
     {
         private static readonly Dictionary<(Type, string), System.Reflection.MethodInfo> Messages = new();
         internal bool started;
+        internal bool awoken;
         internal void Invoke(string method)
         {
+            if (method == "Awake") awoken = true;
             System.Reflection.MethodInfo m = Find(GetType(), method);
             if (m == null) return;
             try { m.Invoke(this, m.GetParameters().Length == 0 ? null : new object[m.GetParameters().Length]); }
