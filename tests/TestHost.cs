@@ -1,0 +1,44 @@
+using System;
+using System.IO;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ShieldSledding.Tests;
+
+/// <summary>
+/// Each test loads the add-on into a fresh host with its own config folder, and unloads it after.
+/// </summary>
+public abstract class HostTest : IDisposable
+{
+    protected readonly string ConfigDir = Path.Combine(Path.GetTempPath(), "ShieldSurferTests", Guid.NewGuid().ToString("N"));
+    private Host _host;
+
+    protected Host Host => _host ??= Host.Start(ConfigDir);
+
+    /// <summary>Loads the add-on on a slope with the local player holding the shield, and lets it settle.</summary>
+    protected Player OnSlope(float degrees, string shield = "ShieldWood", Heightmap.Biome biome = Heightmap.Biome.Mountain)
+    {
+        Host.BuildSlope(degrees, biome);
+        Player player = Host.SpawnPlayer(shield);
+        Host.Step(0.5f);
+        return player;
+    }
+
+    /// <summary>Arms in the air and lands on the slope, as a player starts a ride.</summary>
+    protected Player Riding(float degrees = 20f, string shield = "ShieldWood", Heightmap.Biome biome = Heightmap.Biome.Mountain)
+    {
+        Player player = OnSlope(degrees, shield, biome);
+        Host.JumpAndArm();
+        Host.Step(1.5f);
+        Assert.Equal(SledState.Sledding, ShieldSledController.Instance.State);
+        return player;
+    }
+
+    public void Dispose()
+    {
+        _host?.Stop();
+        try { Directory.Delete(ConfigDir, true); } catch (IOException) { }
+    }
+}
