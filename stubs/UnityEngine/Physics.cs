@@ -84,27 +84,37 @@ namespace UnityEngine
         /// <summary>Distance along a ray (dir normalised) at which a sphere of radius r first touches; false if never.</summary>
         internal virtual bool Sweep(Vector3 origin, Vector3 dir, float r, float maxDistance, out float t, out Vector3 normal)
         {
-            // Generic march for convex shapes: step along the ray until the sphere touches, then refine.
-            t = 0; normal = Vector3.up;
-            float step = Mathf.Max(0.02f, r * 0.5f);
-            float prev = 0f;
-            for (float s = 0f; s <= maxDistance + step; s += step)
+            // Sphere tracing for convex shapes: the distance to the shape is a safe step along the ray.
+            t = 0; normal = -dir;
+            Bounds b = bounds;
+            b.extents += Vector3.one * (r + 0.01f);
+            if (!RayHitsBox(b, origin, dir, maxDistance)) return false;
+            for (int i = 0; i < 200; i++)
             {
-                float d = Mathf.Min(s, maxDistance);
-                if (DistanceTo(origin + dir * d) <= r + 1e-4f)
+                Vector3 c = origin + dir * t;
+                float gap = DistanceTo(c) - r;
+                if (gap <= 1e-3f)
                 {
-                    float lo = prev, hi = d;
-                    if (d == 0f) { t = 0f; normal = -dir; return true; }
-                    for (int i = 0; i < 24; i++) { float mid = (lo + hi) * 0.5f; if (DistanceTo(origin + dir * mid) <= r + 1e-4f) hi = mid; else lo = mid; }
-                    t = hi;
-                    Vector3 c = origin + dir * t;
-                    normal = NormalAt(c);
+                    if (t > 0f) normal = NormalAt(c);
                     return true;
                 }
-                prev = d;
-                if (d >= maxDistance) break;
+                t += gap;
+                if (t > maxDistance) return false;
             }
             return false;
+        }
+        private static bool RayHitsBox(Bounds b, Vector3 o, Vector3 d, float maxDistance)
+        {
+            float tmin = 0f, tmax = maxDistance;
+            for (int i = 0; i < 3; i++)
+            {
+                if (Mathf.Abs(d[i]) < 1e-8f) { if (o[i] < b.min[i] || o[i] > b.max[i]) return false; continue; }
+                float t1 = (b.min[i] - o[i]) / d[i], t2 = (b.max[i] - o[i]) / d[i];
+                tmin = Mathf.Max(tmin, Mathf.Min(t1, t2));
+                tmax = Mathf.Min(tmax, Mathf.Max(t1, t2));
+                if (tmin > tmax) return false;
+            }
+            return true;
         }
         internal float DistanceTo(Vector3 p) => (ClosestPoint(p) - p).magnitude;
         internal virtual Vector3 NormalAt(Vector3 p)
@@ -273,22 +283,20 @@ namespace UnityEngine
             // The sphere touches when its centre is within r of the surface, measured along the surface normal.
             float Gap(Vector3 c) { float h = Height(c.x, c.z); return (c.y - h) * Normal(c.x, c.z).y - r; }
             if (Gap(origin) <= 0f) { normal = -dir; return true; }
-            float step = 0.05f, prev = 0f;
-            for (float s = step; ; s += step)
+            // Sphere tracing: the gap along the surface normal is a safe step (exact for a plane).
+            for (int i = 0; i < 400; i++)
             {
-                float d = Mathf.Min(s, maxDistance);
-                if (Gap(origin + dir * d) <= 0f)
+                Vector3 c = origin + dir * t;
+                float gap = Gap(c);
+                if (gap <= 1e-3f)
                 {
-                    float lo = prev, hi = d;
-                    for (int i = 0; i < 24; i++) { float mid = (lo + hi) * 0.5f; if (Gap(origin + dir * mid) <= 0f) hi = mid; else lo = mid; }
-                    t = hi;
-                    Vector3 c = origin + dir * t;
                     normal = Normal(c.x, c.z);
                     return true;
                 }
-                prev = d;
-                if (d >= maxDistance) return false;
+                t += Mathf.Max(gap, 0.01f);
+                if (t > maxDistance) return false;
             }
+            return false;
         }
     }
 
@@ -309,9 +317,13 @@ namespace UnityEngine
         private static IEnumerable<Collider> Colliders(int layerMask, QueryTriggerInteraction q)
         {
             bool triggers = q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
-            foreach (Collider c in Object.FindObjectsByType<Collider>(FindObjectsSortMode.None))
-                if (c.enabled && c.gameObject.activeInHierarchy && (layerMask & (1 << c.gameObject.layer)) != 0 && (triggers || !c.isTrigger))
-                    yield return c;
+            foreach (GameObject go in EngineLoop.AllGameObjects())
+            {
+                if (go.destroyed || (layerMask & (1 << go.layer)) == 0 || !go.activeInHierarchy) continue;
+                foreach (Component comp in go.components)
+                    if (comp is Collider c && !c.destroyed && c.enabled && (triggers || !c.isTrigger))
+                        yield return c;
+            }
         }
 
         /// <summary>All hits of a sphere (r = 0: a ray) swept from each of the given centres along dir.</summary>
