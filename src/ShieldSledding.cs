@@ -133,7 +133,7 @@ namespace ShieldSledding
         /// Presses are ignored while the settings screen is open or a key is being rebound.
         /// </summary>
         internal static bool WasPressed() => !Settings.instance && !ZInput.s_IsRebindActive &&
-            ZInput.GetButtonDown(ActionName) && Utility.AreShortcutModifiersHeld(new(0, modifiers));
+            ZInput.GetButtonDown(ActionName) && Utility.AreShortcutModifiersHeld(new(ConfigManager.ActivationKey.Value.MainKey, modifiers));
 
         internal static string GetLabel()
         {

@@ -39,6 +39,8 @@ public abstract class HostTest : IDisposable
     public void Dispose()
     {
         _host?.Stop();
+        // The game's saved preferences outlive a host (a rebind is kept there); each test leaves none.
+        PlatformPrefs.DeleteAll();
         try { Directory.Delete(ConfigDir, true); } catch (IOException) { }
     }
 }
