@@ -305,7 +305,7 @@ internal sealed class ShieldSledController
         _sync.WriteLocalState(player, active: true, speed: CurrentSpeed);
 
         // Landings are detected by comparing against the previous tick's grounded flag.
-        // _wasOnGround is also written by UpdateArmedState, so both paths share one edge detector.
+        // While sledding only this tick writes _wasOnGround (UpdateArmedState leaves it alone).
         bool onGroundNow = player.IsOnGround();
         if (!_wasOnGround && onGroundNow)
         {
@@ -826,7 +826,7 @@ internal sealed class ShieldSledController
             TryArm(player);
         }
 
-        _wasOnGround = onGround;
+        if (!IsSledding) _wasOnGround = onGround;
     }
 
     internal void TrackArmedMomentum(Player player)

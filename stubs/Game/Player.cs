@@ -1,6 +1,7 @@
 // Stand-in for the game's Player: the local player reads ZInput in its Update and passes the
 // controls to SetControls (which jumps when jump is pressed); stamina (use, run drain, regen),
-// skills, the biome/heightmap under it, and the deep-snow fields the game uses for snow trails.
+// skills, the biome/heightmap under it, and the deep-snow fields the game uses for snow trails; its
+// "Visual" child holds the Animator with a plain humanoid skeleton, avatar and placeholder clips.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -49,12 +50,16 @@ public class Player : Humanoid
             visual.SetParent(transform, false);
         }
         m_animator = visual.GetComponent<Animator>() ?? visual.gameObject.AddComponent<Animator>();
+        if (m_animator.avatar == null) BuildSkeleton(m_animator);
         if (m_deepSnowWalkObj == null)
         {
+            // A prefab: kept out of the world under an inactive holder; its instances are active.
+            var prefabs = new GameObject("snow_walk_trail prefab");
+            prefabs.SetActive(false);
             m_deepSnowWalkObj = new GameObject("snow_walk_trail");
+            m_deepSnowWalkObj.transform.SetParent(prefabs.transform, false);
             m_deepSnowWalkObj.AddComponent<MeshFilter>();
             m_deepSnowWalkObj.AddComponent<MeshRenderer>();
-            m_deepSnowWalkObj.SetActive(false);
         }
         if (m_snowWalkPiecelEffect.m_effectPrefabs.Length == 0)
         {
@@ -62,6 +67,56 @@ public class Player : Humanoid
             scrape.SetActive(false);
             m_snowWalkPiecelEffect.m_effectPrefabs = new[] { scrape };
         }
+    }
+
+    // A plain humanoid skeleton under "Visual" (bone name, parent, local position), the avatar mapping each
+    // humanoid bone to its transform, and a controller holding blank looping placeholder clips.
+    private static readonly (HumanBodyBones bone, HumanBodyBones parent, Vector3 pos)[] Skeleton =
+    {
+        (HumanBodyBones.Hips, HumanBodyBones.LastBone, new Vector3(0f, 1f, 0f)),
+        (HumanBodyBones.Spine, HumanBodyBones.Hips, new Vector3(0f, 0.15f, 0f)),
+        (HumanBodyBones.Chest, HumanBodyBones.Spine, new Vector3(0f, 0.2f, 0f)),
+        (HumanBodyBones.Neck, HumanBodyBones.Chest, new Vector3(0f, 0.25f, 0f)),
+        (HumanBodyBones.Head, HumanBodyBones.Neck, new Vector3(0f, 0.1f, 0f)),
+        (HumanBodyBones.LeftUpperArm, HumanBodyBones.Chest, new Vector3(-0.2f, 0.2f, 0f)),
+        (HumanBodyBones.LeftLowerArm, HumanBodyBones.LeftUpperArm, new Vector3(0f, -0.3f, 0f)),
+        (HumanBodyBones.LeftHand, HumanBodyBones.LeftLowerArm, new Vector3(0f, -0.25f, 0.05f)),
+        (HumanBodyBones.RightUpperArm, HumanBodyBones.Chest, new Vector3(0.2f, 0.2f, 0f)),
+        (HumanBodyBones.RightLowerArm, HumanBodyBones.RightUpperArm, new Vector3(0f, -0.3f, 0f)),
+        (HumanBodyBones.RightHand, HumanBodyBones.RightLowerArm, new Vector3(0f, -0.25f, 0.05f)),
+        (HumanBodyBones.LeftUpperLeg, HumanBodyBones.Hips, new Vector3(-0.1f, -0.05f, 0f)),
+        (HumanBodyBones.LeftLowerLeg, HumanBodyBones.LeftUpperLeg, new Vector3(0f, -0.45f, 0f)),
+        (HumanBodyBones.LeftFoot, HumanBodyBones.LeftLowerLeg, new Vector3(0f, -0.42f, 0f)),
+        (HumanBodyBones.RightUpperLeg, HumanBodyBones.Hips, new Vector3(0.1f, -0.05f, 0f)),
+        (HumanBodyBones.RightLowerLeg, HumanBodyBones.RightUpperLeg, new Vector3(0f, -0.45f, 0f)),
+        (HumanBodyBones.RightFoot, HumanBodyBones.RightLowerLeg, new Vector3(0f, -0.42f, 0f)),
+    };
+
+    private static void BuildSkeleton(Animator animator)
+    {
+        var bones = new Dictionary<HumanBodyBones, Transform>();
+        var human = new List<HumanBone>();
+        var skeleton = new List<SkeletonBone>();
+        foreach (var (bone, parent, pos) in Skeleton)
+        {
+            var t = new GameObject(bone.ToString()).transform;
+            t.SetParent(parent == HumanBodyBones.LastBone ? animator.transform : bones[parent], false);
+            t.localPosition = pos;
+            bones[bone] = t;
+            human.Add(new HumanBone { boneName = t.name, humanName = bone.ToString() });
+            skeleton.Add(new SkeletonBone { name = t.name, position = pos, rotation = Quaternion.identity, scale = Vector3.one });
+        }
+        animator.avatar = AvatarBuilder.BuildHumanAvatar(animator.gameObject,
+            new HumanDescription { human = human.ToArray(), skeleton = skeleton.ToArray() });
+        animator.runtimeAnimatorController = new RuntimeAnimatorController
+        {
+            name = "PlayerController",
+            animationClips = new[]
+            {
+                new AnimationClip { name = "Crouch Idle", isLooping = true, length = 1f },
+                new AnimationClip { name = "Sneak walk", isLooping = true, length = 1f },
+            },
+        };
     }
 
     protected override void OnDestroy()
