@@ -1237,9 +1237,9 @@ namespace ShieldSledding
 
          if (_wasAirborne && onGround && hasGround && !ground.IsWaterSurface)
          {
-            // A positive vertical velocity from the last tick counts as impact. A quarter of the
+            // The downward vertical speed from the last tick counts as impact. A quarter of the
             // horizontal change from landing is added to it.
-            float verticalImpact = Mathf.Max(0f, _lastVelocity.y);
+            float verticalImpact = Mathf.Max(0f, -_lastVelocity.y);
             Vector3 stickDelta = velocity - _lastVelocity;
             result.LandingImpact = verticalImpact
                + Utility.Flatten(stickDelta).magnitude * 0.25f;
