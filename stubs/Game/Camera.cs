@@ -1,5 +1,5 @@
-// Stand-in for the game's GameCamera: follows the local player from behind and above along its
-// look direction in LateUpdate, then applies camera shake (UpdateCameraShake); a temporary FOV.
+// Stand-in for the game's GameCamera: each Update sets its own pose (behind and above the local player
+// along its look direction), then applies camera shake (UpdateCameraShake); a temporary FOV.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -20,7 +20,7 @@ public class GameCamera : MonoBehaviour
     private void Awake() => instance = this;
     private void OnDestroy() { if (instance == this) instance = null; }
 
-    private void LateUpdate()
+    private void Update()
     {
         float dt = Time.deltaTime;
         Player player = Player.m_localPlayer;

@@ -1,5 +1,6 @@
 // Stand-in for the game's Humanoid (a character holding items in its left and right hands, blocking
-// with a shield) and VisEquipment (the hand-held item models, refreshed from its Update).
+// with a shield) and VisEquipment (the hand-held item models on the hand bones, refreshed from its Update;
+// a skinned item's bones are bound by name to the wearer's skeleton).
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -99,21 +100,39 @@ public class VisEquipment : MonoBehaviour
     {
         Humanoid humanoid = GetComponent<Humanoid>();
         if (humanoid == null) return;
-        m_leftHand ??= FindOrCreateAttach("LeftHand_Attach");
-        m_rightHand ??= FindOrCreateAttach("RightHand_Attach");
+        m_leftHand ??= FindOrCreateAttach("LeftHand_Attach", HumanBodyBones.LeftHand);
+        m_rightHand ??= FindOrCreateAttach("RightHand_Attach", HumanBodyBones.RightHand);
         SetHandItem(humanoid.m_leftItem, ref m_currentLeftItem, ref m_leftItemInstance, m_leftHand);
         SetHandItem(humanoid.m_rightItem, ref m_currentRightItem, ref m_rightItemInstance, m_rightHand);
     }
 
-    private Transform FindOrCreateAttach(string attachName)
+    // The attach point sits on the animator's hand bone when the rig has one, else on "Visual".
+    private Transform FindOrCreateAttach(string attachName, HumanBodyBones handBone)
     {
         Transform visual = transform.Find("Visual") ?? transform;
         foreach (Transform t in visual.GetComponentsInChildren<Transform>(true))
             if (t.name == attachName) return t;
         var go = new GameObject(attachName);
-        go.transform.SetParent(visual, false);
-        go.transform.localPosition = new Vector3(attachName.StartsWith("Left") ? -0.3f : 0.3f, 1.1f, 0.2f);
+        Animator animator = visual.GetComponent<Animator>();
+        Transform hand = animator != null ? animator.GetBoneTransform(handBone) : null;
+        go.transform.SetParent(hand ?? visual, false);
+        go.transform.localPosition = hand != null ? Vector3.zero : new Vector3(attachName.StartsWith("Left") ? -0.3f : 0.3f, 1.1f, 0.2f);
         return go.transform;
+    }
+
+    // A skinned item mesh is bound to the wearer's skeleton: each bone goes to the wearer's transform of the same name.
+    private static void BindSkins(GameObject item, Transform wearer)
+    {
+        var byName = new System.Collections.Generic.Dictionary<string, Transform>();
+        foreach (Transform t in wearer.GetComponentsInChildren<Transform>(true))
+            if (!t.IsChildOf(item.transform)) byName.TryAdd(t.name, t);
+        foreach (SkinnedMeshRenderer skin in item.GetComponentsInChildren<SkinnedMeshRenderer>(true))
+        {
+            Transform[] bones = skin.bones;
+            for (int i = 0; i < bones.Length; i++)
+                if (bones[i] != null && byName.TryGetValue(bones[i].name, out Transform bone)) bones[i] = bone;
+            skin.bones = bones;
+        }
     }
 
     // The instance is the item prefab's "attach" child when it has one, else a plain mesh object
@@ -141,6 +160,7 @@ public class VisEquipment : MonoBehaviour
         }
         go.transform.localPosition = Vector3.zero;
         go.transform.localRotation = Quaternion.identity;
+        BindSkins(go, hand.root);
         go.SetActive(true);
         instance = go;
     }
