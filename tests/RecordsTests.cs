@@ -39,7 +39,10 @@ public class RecordsTests : HostTest
         Assert.True(System.DateTime.TryParse(records[0].Split('|')[0], out _));
 
         string[] board = File.ReadAllLines(Path.Combine(ConfigDir, "ShieldSledding_Leaderboard.json"));
-        Assert.Equal(new[] { records[1], records[0] }, board);
+        // The board holds every run since the game started (earlier tests' too), fastest first.
+        Assert.True(System.Array.IndexOf(board, records[1]) < System.Array.IndexOf(board, records[0]));
+        Assert.Contains(records[0], board);
+        Assert.Equal(board.OrderByDescending(l => Fields(l)[1]), board);
 
         GameObject ghost = GameObject.FindObjectsByType<GhostPlayback>(FindObjectsSortMode.None).Single().gameObject;
         Assert.Equal("ShieldSledding_Ghost", ghost.name);
