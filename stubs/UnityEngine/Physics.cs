@@ -326,8 +326,11 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>All hits of a sphere (r = 0: a ray) swept from each of the given centres along dir.</summary>
-        private static List<RaycastHit> SweepAll(Vector3[] origins, float r, Vector3 dir, float maxDistance, int layerMask, QueryTriggerInteraction q)
+        /// <summary>
+        /// All hits of a sphere (r = 0: a ray) swept from each of the given centres along dir. Rays pass through
+        /// colliders they start inside; casts report them at distance 0, point zero.
+        /// </summary>
+        private static List<RaycastHit> SweepAll(Vector3[] origins, float r, Vector3 dir, float maxDistance, int layerMask, QueryTriggerInteraction q, bool initialOverlaps = true)
         {
             var hits = new List<RaycastHit>();
             dir = dir.normalized;
@@ -338,7 +341,7 @@ namespace UnityEngine
                 RaycastHit best = default;
                 foreach (Vector3 o in origins)
                 {
-                    if (!c.Sweep(o, dir, r, maxDistance, out float t, out Vector3 n)) continue;
+                    if (!c.Sweep(o, dir, r, maxDistance, out float t, out Vector3 n) || (t == 0f && !initialOverlaps)) continue;
                     if (found && t >= best.distance) continue;
                     found = true;
                     Vector3 centre = o + dir * t;
@@ -366,12 +369,12 @@ namespace UnityEngine
         }
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => First(SweepAll(new[] { origin }, 0f, direction, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
+            => First(SweepAll(new[] { origin }, 0f, direction, maxDistance, layerMask, queryTriggerInteraction, false), out hitInfo);
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            List<RaycastHit> hits = SweepAll(new[] { origin }, 0f, direction, maxDistance, layerMask, queryTriggerInteraction);
+            List<RaycastHit> hits = SweepAll(new[] { origin }, 0f, direction, maxDistance, layerMask, queryTriggerInteraction, false);
             int n = Math.Min(hits.Count, results.Length);
             for (int i = 0; i < n; i++) results[i] = hits[i];
             return n;
