@@ -90,7 +90,6 @@ public static class PlatformPrefs
     public static bool HasKey(string key) => s_values.ContainsKey(key);
     public static string GetString(string key, string defaultValue = "") => s_values.TryGetValue(key, out string v) ? v : defaultValue;
     public static void SetString(string key, string value) => s_values[key] = value;
-    public static void DeleteKey(string key) => s_values.Remove(key);
     public static void DeleteAll() => s_values.Clear();
     public static void Save() => s_saveCount++;
 }

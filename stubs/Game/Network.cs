@@ -66,7 +66,6 @@ public class ZDO
     }
 
     public int GetPrefab() => m_prefab;
-    public long GetOwner() => m_owner;
     public void SetOwner(long uid) => m_owner = uid;
     public bool IsOwner() => m_owner == ZNet.GetUID();
 

@@ -134,7 +134,6 @@ public class Player : Humanoid
     public override float GetBlockingSkillFactor() => GetSkillFactor(Skills.SkillType.Blocking);
 
     public float GetStamina() => m_stamina;
-    public float GetMaxStamina() => m_maxStamina;
     public override bool HaveStamina(float amount) => m_stamina >= amount;
     public override void UseStamina(float amount)
     {

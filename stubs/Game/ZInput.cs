@@ -55,7 +55,6 @@ public class ZInput
     private void AddKey(string name, KeyCode key) => AddButton(name, KeyCodeToPath(key, false), false, true, true, 0f, 0f);
 
     public ButtonDef GetButtonDef(string name) => name != null && m_buttons.TryGetValue(name, out ButtonDef def) ? def : null;
-    public IEnumerable<ButtonDef> GetButtonDefs() => m_buttons.Values;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ResetKBMButtons()

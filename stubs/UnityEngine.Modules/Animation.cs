@@ -74,7 +74,6 @@ namespace UnityEngine
     {
         public bool isLooping { get; set; }
         public float length { get; set; }
-        public float frameRate { get; set; } = 60f;
     }
 
     public class RuntimeAnimatorController : Object
@@ -87,7 +86,6 @@ namespace UnityEngine
         private readonly bool[] parts = new bool[(int)AvatarMaskBodyPart.LastBodyPart];
         public AvatarMask() { for (int i = 0; i < parts.Length; i++) parts[i] = true; }
         public void SetHumanoidBodyPartActive(AvatarMaskBodyPart index, bool value) => parts[(int)index] = value;
-        public bool GetHumanoidBodyPartActive(AvatarMaskBodyPart index) => parts[(int)index];
     }
 
     public class Animator : Behaviour

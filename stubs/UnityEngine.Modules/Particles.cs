@@ -83,9 +83,7 @@ namespace UnityEngine
             internal EmissionModule(ParticleSystem system) { this.system = system; }
             public bool enabled { get => system.emissionEnabled; set => system.emissionEnabled = value; }
             public MinMaxCurve rateOverTime { get => system.rateOverTime; set => system.rateOverTime = value; }
-            public int burstCount => system.bursts.Length;
             public void SetBursts(Burst[] bursts) => system.bursts = (Burst[])bursts.Clone();
-            public Burst GetBurst(int index) => system.bursts[index];
         }
 
         public struct ShapeModule

@@ -84,14 +84,8 @@ namespace UnityEngine.Playables
         public void Destroy() { Checked().destroyed = true; state.playing = false; }
         public void Play() => Checked().playing = true;
         public void Stop() => Checked().playing = false;
-        public bool IsPlaying() => IsValid() && state.playing;
-        public string GetEditorName() => state?.name;
         public void SetTimeUpdateMode(DirectorUpdateMode value) => Checked().updateMode = value;
-        public DirectorUpdateMode GetTimeUpdateMode() => Checked().updateMode;
-        public int GetPlayableCount() => Checked().nodes.Count;
-        public int GetOutputCount() => Checked().outputs.Count;
         /// <summary>Stand-in state: how many times the graph was evaluated.</summary>
-        public int GetEvaluationCount() => Checked().evaluations;
 
         public void Evaluate() => Evaluate(0f);
         public void Evaluate(float deltaTime)
@@ -148,11 +142,8 @@ namespace UnityEngine.Animations
             var node = new PlayableNode(graph.Checked(), 0) { clip = clip, duration = clip ? clip.length : 0.0 };
             return new AnimationClipPlayable { handle = new PlayableHandle { node = node } };
         }
-        public AnimationClip GetAnimationClip() => handle.Checked().clip;
         public void SetApplyFootIK(bool value) => handle.Checked().applyFootIK = value;
-        public bool GetApplyFootIK() => handle.Checked().applyFootIK;
         public void SetApplyPlayableIK(bool value) => handle.Checked().applyPlayableIK = value;
-        public bool GetApplyPlayableIK() => handle.Checked().applyPlayableIK;
         public static implicit operator Playable(AnimationClipPlayable playable) => new() { handle = playable.handle };
     }
 
@@ -163,10 +154,8 @@ namespace UnityEngine.Animations
         public static AnimationLayerMixerPlayable Create(PlayableGraph graph, int inputCount = 0) =>
             new() { handle = new PlayableHandle { node = new PlayableNode(graph.Checked(), inputCount) } };
         public void SetLayerAdditive(uint layerIndex, bool value) => handle.Checked().additive[layerIndex] = value;
-        public bool IsLayerAdditive(uint layerIndex) => handle.Checked().additive[layerIndex];
         public void SetLayerMaskFromAvatarMask(uint layerIndex, AvatarMask mask) => handle.Checked().masks[layerIndex] = mask ?? throw new ArgumentNullException(nameof(mask));
         /// <summary>Stand-in state: the mask set on a layer.</summary>
-        public AvatarMask GetLayerMask(uint layerIndex) => handle.Checked().masks[layerIndex];
         public static implicit operator Playable(AnimationLayerMixerPlayable playable) => new() { handle = playable.handle };
     }
 
@@ -180,7 +169,5 @@ namespace UnityEngine.Animations
             node.graph.outputs.Add(node);
             return new AnimationPlayableOutput { handle = new PlayableOutputHandle { node = node } };
         }
-        public Animator GetTarget() => handle.node?.target;
-        public void SetTarget(Animator value) => handle.node.target = value;
     }
 }

@@ -40,7 +40,6 @@ namespace UnityEngine
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public int renderQueue { get => queue >= 0 || !shader ? queue : shader.renderQueue; set => queue = value; }
-        public string[] shaderKeywords => new List<string>(keywords).ToArray();
 
         public bool HasProperty(string name) => shader && shader.properties.Contains(name);
         public void SetColor(string name, Color value) => colors[name] = value;
@@ -53,7 +52,6 @@ namespace UnityEngine
         public Texture GetTexture(string name) => textures.TryGetValue(name, out Texture t) ? t : null;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public class Texture : Object
@@ -81,11 +79,6 @@ namespace UnityEngine
             if (!isReadable) throw new InvalidOperationException($"Texture '{name}' is not readable.");
             if (colors == null || colors.Length != pixels.Length) throw new ArgumentException("Array size must be width * height.");
             Array.Copy(colors, pixels, pixels.Length);
-        }
-        public Color[] GetPixels()
-        {
-            if (!isReadable) throw new InvalidOperationException($"Texture '{name}' is not readable.");
-            return (Color[])pixels.Clone();
         }
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
         {

@@ -63,7 +63,6 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction> listeners = new();
         public void AddListener(UnityAction call) => listeners.Add(call);
-        public void RemoveListener(UnityAction call) => listeners.Remove(call);
         public void RemoveAllListeners() => listeners.Clear();
         public void Invoke() { foreach (UnityAction call in listeners.ToArray()) call(); }
     }
@@ -83,7 +82,6 @@ namespace UnityEngine.UI
         [Flags]
         public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
         public Mode mode { get; set; }
-        public bool wrapAround { get; set; }
         public Selectable selectOnUp { get; set; }
         public Selectable selectOnDown { get; set; }
         public Selectable selectOnLeft { get; set; }
@@ -94,7 +92,6 @@ namespace UnityEngine.UI
     public class Selectable : UIBehaviour
     {
         public Navigation navigation { get; set; } = Navigation.defaultNavigation;
-        public bool interactable { get; set; } = true;
     }
 
     public class Button : Selectable

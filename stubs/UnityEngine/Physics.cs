@@ -31,7 +31,6 @@ namespace UnityEngine
         public static implicit operator int(LayerMask m) => m.value;
         public static implicit operator LayerMask(int v) => new() { value = v };
         public static int NameToLayer(string layerName) => string.IsNullOrEmpty(layerName) ? -1 : Array.IndexOf(Names, layerName);
-        public static string LayerToName(int layer) => layer >= 0 && layer < Names.Length ? Names[layer] : "";
         public static int GetMask(params string[] layerNames)
         {
             int mask = 0;
@@ -47,7 +46,6 @@ namespace UnityEngine
         public float distance { get; set; }
         public Collider collider { get; internal set; }
         public Transform transform => collider?.transform;
-        public Rigidbody rigidbody => collider?.attachedRigidbody;
     }
 
     public class Rigidbody : Component
@@ -56,8 +54,6 @@ namespace UnityEngine
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         public Vector3 linearVelocity { get => isKinematic ? Vector3.zero : velocity; set => velocity = value; }
-        public Vector3 velocity_ => velocity;
-        public Vector3 angularVelocity { get; set; }
         public float mass { get; set; } = 1f;
         public float linearDamping { get; set; }
         public float angularDamping { get; set; } = 0.05f;
@@ -66,8 +62,6 @@ namespace UnityEngine
         public bool detectCollisions { get; set; } = true;
         public RigidbodyInterpolation interpolation { get; set; }
         public void MovePosition(Vector3 p) => position = p;
-        public void MoveRotation(Quaternion r) => rotation = r;
-        public void AddForce(Vector3 force) => velocity += force / mass;
     }
 
     public abstract class Collider : Component
@@ -435,7 +429,6 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public Material sharedMaterial { get; set; }
         public Material material { get => sharedMaterial; set => sharedMaterial = value; }
-        public Material[] sharedMaterials { get => sharedMaterial == null ? Array.Empty<Material>() : new[] { sharedMaterial }; set => sharedMaterial = value.FirstOrDefault(); }
         public Bounds bounds => new(transform.position, transform.lossyScale);
         public Bounds localBounds { get; set; } = new(Vector3.zero, Vector3.one);
     }
