@@ -321,9 +321,7 @@ namespace UnityEngine
 
     public static class Random
     {
-        private static System.Random rng = new(12345);
+        private static readonly System.Random rng = new(12345);
         public static float value => (float)rng.NextDouble();
-        public static float Range(float min, float max) => min + (max - min) * value;
-        public static int Range(int min, int max) => max <= min ? min : rng.Next(min, max);
     }
 }

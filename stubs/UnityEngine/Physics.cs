@@ -54,7 +54,6 @@ namespace UnityEngine
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         public Vector3 linearVelocity { get => isKinematic ? Vector3.zero : velocity; set => velocity = value; }
-        public float mass { get; set; } = 1f;
         public float linearDamping { get; set; }
         public float angularDamping { get; set; } = 0.05f;
         public bool useGravity { get; set; } = true;
@@ -71,7 +70,6 @@ namespace UnityEngine
         public bool isTrigger { get; set; }
         public PhysicsMaterial sharedMaterial { get; set; }
         public PhysicsMaterial material { get => sharedMaterial; set => sharedMaterial = value; }
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
         public abstract Bounds bounds { get; }
         /// <summary>The point of the collider (surface or inside) nearest to p.</summary>
         public abstract Vector3 ClosestPoint(Vector3 p);
