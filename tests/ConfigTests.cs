@@ -1,18 +1,9 @@
-using System.IO;
 using Xunit;
 
 namespace ShieldSledding.Tests;
 
 public class ConfigTests : HostTest
 {
-    private void WriteConfig(string text)
-    {
-        Directory.CreateDirectory(ConfigDir);
-        File.WriteAllText(Path.Combine(ConfigDir, "ShieldSurfer.cfg"), text);
-    }
-
-    private string Saved => File.ReadAllText(Path.Combine(ConfigDir, "ShieldSurfer.cfg"));
-
     [Fact]
     public void OldSchemaIsMigratedKeepingUserValues()
     {

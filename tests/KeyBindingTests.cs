@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using BepInEx.Configuration;
 using TMPro;
@@ -13,8 +12,6 @@ namespace ShieldSledding.Tests;
 /// <summary>Job 16: the activation key as a game key binding, kept in step with the ActivationKey setting.</summary>
 public class KeyBindingTests : HostTest
 {
-    private string Saved => File.ReadAllText(Path.Combine(ConfigDir, "ShieldSurfer.cfg"));
-
     private static void SetActivationKey(string text) => ConfigManager.ActivationKey.Value = KeyboardShortcut.Deserialize(text);
 
     /// <summary>Jumps, presses the key (with the modifier held, if any), lands; tells whether it armed the ride.</summary>

@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using BepInEx.Configuration;
-using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
 using Xunit;
@@ -34,11 +33,7 @@ public class LoadTests : HostTest
     [Fact]
     public void LoadWritesBothConfigsPatchesTheGameAndUnloadRemovesIt()
     {
-        var logged = new List<string>();
-        void Listen(LogLevel level, string source, string text) => logged.Add(text);
-        ManualLogSource.Logged += Listen;
-        try { _ = Host; }
-        finally { ManualLogSource.Logged -= Listen; }
+        _ = Host;
 
         string main = File.ReadAllText(Path.Combine(ConfigDir, "ShieldSurfer.cfg"));
         foreach (ConfigEntryBase entry in Entries(typeof(ConfigManager)).Concat(Entries(typeof(ShieldWearConfig))).Concat(Entries(typeof(ShieldSpeedConfig))))
@@ -51,7 +46,7 @@ public class LoadTests : HostTest
         foreach (ConfigEntryBase entry in Entries(typeof(VisualPlacementConfig)))
             Assert.Contains($"{entry.Definition.Key} = ", visuals);
 
-        Assert.Contains(logged, l => l.Contains("Shield Surfer v1.0.6 loaded"));
+        Assert.Contains(Log, l => l.Contains("Shield Surfer v1.0.6 loaded"));
         foreach (var (type, method) in PatchedMethods)
             Assert.True(Patched(type, method), $"{type.Name}.{method} is not patched");
         Assert.Contains(Harmony.GetPatchInfo(AccessTools.Method(typeof(Character), "UpdateMotion")).Prefixes, p => p.owner == Plugin.GUID);

@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-using BepInEx.Logging;
 using UnityEngine;
 using Xunit;
 
@@ -148,18 +146,12 @@ public class RideTests : HostTest
         ZoneSystem.instance.m_waterLevel = 90f;
         Host.Ground.m_heightFunction = (x, zz) => Mathf.Max(100f - Tan20 * zz, 87f);
 
-        var lines = new List<string>();
-        void Listen(LogLevel level, string source, string text) => lines.Add(text);
-        ManualLogSource.Logged += Listen;
-        try
-        {
-            for (int i = 0; i < 100 && Sled.IsSledding; i++) Host.Step(0.1f);
-        }
-        finally { ManualLogSource.Logged -= Listen; }
+        Log.Clear();
+        for (int i = 0; i < 100 && Sled.IsSledding; i++) Host.Step(0.1f);
 
-        Assert.Contains(lines, l => l.StartsWith("Shield Sledding: slow hitch") && l.Contains("hit='stone_wall'"));
-        Assert.Contains("Shield sledding ended: Water.", lines);
-        string dump = Assert.Single(lines, l => l.StartsWith("Shield Sledding: tick trace dump (Water)"));
+        Assert.Contains(Log, l => l.StartsWith("Shield Sledding: slow hitch") && l.Contains("hit='stone_wall'"));
+        Assert.Contains("Shield sledding ended: Water.", Log);
+        string dump = Assert.Single(Log, l => l.StartsWith("Shield Sledding: tick trace dump (Water)"));
         Assert.Contains("\n  t=", dump);
     }
 }

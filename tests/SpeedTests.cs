@@ -1,6 +1,3 @@
-using System.Collections.Generic;
-using System.IO;
-using BepInEx.Logging;
 using UnityEngine;
 using Xunit;
 
@@ -8,11 +5,7 @@ namespace ShieldSledding.Tests;
 
 public class SpeedTests : HostTest
 {
-    private void WriteConfig(string text)
-    {
-        Directory.CreateDirectory(ConfigDir);
-        File.WriteAllText(Path.Combine(ConfigDir, "ShieldSurfer.cfg"), "[General]\nConfigSchemaVersion = 53\n\n" + text);
-    }
+    private const string Newest = "[General]\nConfigSchemaVersion = 53\n\n";
 
     /// <summary>Lets the ride settle, then the speed along the slope over one second.</summary>
     private float TopSpeed(Player player)
@@ -26,7 +19,7 @@ public class SpeedTests : HostTest
     [Fact]
     public void TheCapRisesFromSkill0ToSkill100WithBlocking()
     {
-        WriteConfig("[ShieldCoastSpeeds]\nShieldWood_Skill0 = 6\nShieldWood_Skill100 = 12\n");
+        WriteConfig(Newest + "[ShieldCoastSpeeds]\nShieldWood_Skill0 = 6\nShieldWood_Skill100 = 12\n");
         Player player = Riding(25f);
 
         Assert.Equal(6f, TopSpeed(player), 0.3f);
@@ -40,25 +33,19 @@ public class SpeedTests : HostTest
     public void AShieldAnotherAddOnPutIntoObjectDbIsRegisteredOnAwakeWithItsCustomSpeeds()
     {
         // Its prefab name contains a vanilla one; only the registered name token tells them apart.
-        WriteConfig("[ShieldCoastSpeeds]\nCustomModdedSpeeds = ShieldSilverDragon:7:7\n");
+        WriteConfig(Newest + "[ShieldCoastSpeeds]\nCustomModdedSpeeds = ShieldSilverDragon:7:7\n");
         _ = Host;
-        var logged = new List<string>();
-        void Listen(LogLevel level, string source, string text) => logged.Add(text);
-        ManualLogSource.Logged += Listen;
-        try
-        {
-            // The world loads again: a new ObjectDB with the vanilla items and the other add-on's shield.
-            var go = new GameObject("ObjectDB");
-            go.SetActive(false);
-            var db = go.AddComponent<ObjectDB>();
-            db.m_items.AddRange(Host.Db.m_items);
-            db.m_items.Add(Host.MakeShield("ShieldSilverDragon", "$item_shield_silverdragon", 400f));
-            Object.Destroy(Host.Db.gameObject);
-            Host.Db = db;
-            go.SetActive(true);
-        }
-        finally { ManualLogSource.Logged -= Listen; }
-        Assert.Contains(logged, l => l.Contains("ObjectDB has 5 eligible shields and two-handed weapons (1 auto-registered)"));
+        Log.Clear();
+        // The world loads again: a new ObjectDB with the vanilla items and the other add-on's shield.
+        var go = new GameObject("ObjectDB");
+        go.SetActive(false);
+        var db = go.AddComponent<ObjectDB>();
+        db.m_items.AddRange(Host.Db.m_items);
+        db.m_items.Add(Host.MakeShield("ShieldSilverDragon", "$item_shield_silverdragon", 400f));
+        Object.Destroy(Host.Db.gameObject);
+        Host.Db = db;
+        go.SetActive(true);
+        Assert.Contains(Log, l => l.Contains("ObjectDB has 5 eligible shields and two-handed weapons (1 auto-registered)"));
 
         Player player = Riding(25f, "ShieldSilverDragon");
         Assert.Equal(7f, TopSpeed(player), 0.3f);

@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-using BepInEx.Logging;
 using UnityEngine;
 using Xunit;
 
@@ -68,16 +66,10 @@ public class StaminaTests : HostTest
         ArmAndLand();
         Assert.Equal(SledState.Sledding, Sled.State);
         ConfigManager.DebugLogging.Value = true;
-        var logged = new List<string>();
-        void Listen(LogLevel level, string source, string text) => logged.Add(text);
-        ManualLogSource.Logged += Listen;
-        try
-        {
-            player.m_stamina = 0.5f;
-            Host.Step(0.5f);
-        }
-        finally { ManualLogSource.Logged -= Listen; }
+        Log.Clear();
+        player.m_stamina = 0.5f;
+        Host.Step(0.5f);
         Assert.Equal(SledState.Idle, Sled.State);
-        Assert.Contains("Shield sledding ended: Exhausted.", logged);
+        Assert.Contains("Shield sledding ended: Exhausted.", Log);
     }
 }

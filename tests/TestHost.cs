@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using BepInEx.Logging;
 using UnityEngine;
 using Xunit;
 
@@ -16,6 +18,23 @@ public abstract class HostTest : IDisposable
     private Host _host;
 
     protected Host Host => _host ??= Host.Start(ConfigDir);
+
+    /// <summary>The text of every line the add-on logged during the test.</summary>
+    protected readonly List<string> Log = new();
+
+    protected HostTest() => ManualLogSource.Logged += Listen;
+
+    private void Listen(LogLevel level, string source, string text) => Log.Add(text);
+
+    /// <summary>The main config file as it is on disk.</summary>
+    protected string Saved => File.ReadAllText(Path.Combine(ConfigDir, "ShieldSurfer.cfg"));
+
+    /// <summary>Writes the main config file before the add-on loads it.</summary>
+    protected void WriteConfig(string text)
+    {
+        Directory.CreateDirectory(ConfigDir);
+        File.WriteAllText(Path.Combine(ConfigDir, "ShieldSurfer.cfg"), text);
+    }
 
     /// <summary>Loads the add-on on a slope with the local player holding the shield, and lets it settle.</summary>
     protected Player OnSlope(float degrees, string shield = "ShieldWood", Heightmap.Biome biome = Heightmap.Biome.Mountain)
@@ -38,6 +57,7 @@ public abstract class HostTest : IDisposable
 
     public void Dispose()
     {
+        ManualLogSource.Logged -= Listen;
         _host?.Stop();
         // The game's saved preferences outlive a host (a rebind is kept there); each test leaves none.
         PlatformPrefs.DeleteAll();

@@ -1,4 +1,4 @@
-using BepInEx.Logging;
+using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -24,23 +24,15 @@ public class WaterTests : HostTest
     /// <summary>Steps until the ride ends; gives the end reason from the add-on's debug log and where it ended.</summary>
     private (string reason, float z) RideUntilEnd(Player player, System.Action<float> eachStep = null)
     {
-        string reason = null;
-        void Listen(LogLevel level, string source, string text)
+        Log.Clear();
+        for (int i = 0; i < 200 && ShieldSledController.Instance.IsSledding; i++)
         {
-            if (text.StartsWith("Shield sledding ended: ")) reason = text["Shield sledding ended: ".Length..].TrimEnd('.');
+            eachStep?.Invoke(ShieldSledController.Instance.CurrentSpeed);
+            Host.Step(0.05f);
         }
-        ManualLogSource.Logged += Listen;
-        try
-        {
-            for (int i = 0; i < 200 && ShieldSledController.Instance.IsSledding; i++)
-            {
-                eachStep?.Invoke(ShieldSledController.Instance.CurrentSpeed);
-                Host.Step(0.05f);
-            }
-        }
-        finally { ManualLogSource.Logged -= Listen; }
         Assert.Equal(SledState.Idle, ShieldSledController.Instance.State);
-        return (reason, player.transform.position.z);
+        string ended = Log.LastOrDefault(l => l.StartsWith("Shield sledding ended: "));
+        return (ended?["Shield sledding ended: ".Length..].TrimEnd('.'), player.transform.position.z);
     }
 
     [Fact]
