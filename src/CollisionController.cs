@@ -78,17 +78,19 @@ internal sealed class CollisionController
         hit = default;
         // Cast from 0.6 up so the sphere clears the ground under the player.
         Vector3 origin = player.transform.position + Vector3.up * 0.6f;
-        Vector3 dir = Utility.Flatten(ShieldSledController.Instance != null
-            ? ShieldSledController.Instance.SimulatedVelocity
-            : player.GetVelocity());
+        // The motion before the hit points at the obstacle; after a glancing hit the velocity
+        // already runs along it.
+        Vector3 dir = Utility.Flatten(_lastVelocity);
         // Near standstill the facing direction stands in for the motion direction.
         if (dir.sqrMagnitude < 0.01f)
         {
             dir = player.transform.forward;
         }
         dir.Normalize();
-        // A 0.4 radius sphere probing 1.2 ahead on all layers.
-        return Physics.SphereCast(origin, 0.4f, dir, out hit, 1.2f, Physics.AllLayers);
+        // A 0.3 radius sphere probing 1.2 ahead on the obstacle layers, which leave out the
+        // rider's own character layer. It stays inside the sled sweep's 0.88 of the rider's
+        // radius, so it does not start inside the wall the rider was stopped against.
+        return Physics.SphereCast(origin, 0.3f, dir, out hit, 1.2f, Utility.GetObstacleLayerMask());
     }
 
     private void ApplyImpact(

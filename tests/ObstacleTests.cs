@@ -22,13 +22,13 @@ public class ObstacleTests : HostTest
     }
 
     /// <summary>Impact RPCs handled by the player's network view, seen by wrapping the add-on's own handler.</summary>
-    private static List<float> ListenForImpacts(Player player)
+    private static List<Vector3> ListenForImpacts(Player player)
     {
-        var heard = new List<float>();
+        var heard = new List<Vector3>();
         var functions = (Dictionary<string, Action<long, object[]>>)typeof(ZNetView)
             .GetField("m_functions", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(player.GetComponent<ZNetView>());
         Action<long, object[]> handler = functions[MultiplayerSync.ImpactRpc];
-        functions[MultiplayerSync.ImpactRpc] = (sender, args) => { heard.Add((float)args[1]); handler(sender, args); };
+        functions[MultiplayerSync.ImpactRpc] = (sender, args) => { heard.Add((Vector3)args[0]); handler(sender, args); };
         return heard;
     }
 
@@ -36,7 +36,7 @@ public class ObstacleTests : HostTest
     public void AGlancingWallIsSlidAlongWithSparksSoundAndAnImpactEvent()
     {
         Player player = Riding();
-        List<float> impacts = ListenForImpacts(player);
+        List<Vector3> impacts = ListenForImpacts(player);
         // A long wall 30 m downhill, turned 40 degrees off the line of travel.
         GameObject wall = Solid<BoxCollider>("stone_wall", "static_solid", player, 30f, -50f);
         wall.GetComponent<BoxCollider>().size = new Vector3(16f, 10f, 0.5f);
@@ -44,7 +44,14 @@ public class ObstacleTests : HostTest
 
         for (int i = 0; i < 300 && impacts.Count == 0; i++) Host.Step(0.02f);
         Assert.NotEmpty(impacts);
-        Assert.Contains(GameObject.FindObjectsByType<ParticleSystem>(FindObjectsSortMode.None), s => s.gameObject.name == "ShieldSledding_SparkBurst" && s.isPlaying);
+        // The sparks and the point sent to other players are where the rider met the wall.
+        Vector3 contact = player.transform.position + Vector3.up * 0.6f;
+        ParticleSystem sparks = Assert.Single(GameObject.FindObjectsByType<ParticleSystem>(FindObjectsSortMode.None), s => s.gameObject.name == "ShieldSledding_SparkBurst" && s.isPlaying);
+        foreach (Vector3 point in new[] { impacts[0], sparks.transform.position })
+        {
+            Assert.True(Vector3.Distance(point, contact) < 1f && Mathf.Abs(Vector3.Dot(point - wall.transform.position, wall.transform.forward)) < 0.3f,
+                $"the impact at {point} is on the wall beside the rider at {contact}");
+        }
         Assert.Contains(player.GetComponentsInChildren<AudioSource>(), a => a.oneShotCount == 1 && a.lastOneShotClip.name == "ShieldSled_Impact");
 
         Vector3 atImpact = player.transform.position;
