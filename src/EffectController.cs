@@ -441,11 +441,14 @@ internal sealed class EffectController
 
     private void EnsureRemoteParticles(Player player)
     {
-        // Keyed by instance ID; an existing entry is reused, and a stopped system is not restarted
-        // here.
+        // Keyed by instance ID; an existing entry is reused, and a stopped system is played again.
         var id = player.GetInstanceID();
-        if (_remoteParticles.ContainsKey(id))
+        if (_remoteParticles.TryGetValue(id, out var existing))
+        {
+            if (existing != null && !existing.isPlaying)
+                existing.Play();
             return;
+        }
 
         var go = new GameObject("ShieldSledding_RemoteParticles");
         go.transform.SetParent(player.transform, false);

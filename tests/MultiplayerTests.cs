@@ -81,6 +81,11 @@ public class MultiplayerTests : HostTest
         Assert.Null(other.transform.Find("ShieldSledding_FeetAttach"));
         Assert.Equal(standingHips, hips.localPosition);
         Assert.False(trail.isPlaying);
+
+        // A second ride plays the same trail again.
+        SendState(other, active: true, speed: 8f);
+        Host.Step(0.3f);
+        Assert.True(trail.isPlaying);
     }
 
     [Fact]
