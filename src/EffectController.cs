@@ -174,8 +174,9 @@ internal sealed class EffectController
 
     internal void ShakeCamera(float strength)
     {
+        // Like the speed wobble, impact shake needs EnableCameraEffects.
         var gameCamera = GameCamera.instance;
-        if (gameCamera != null)
+        if (gameCamera != null && ConfigManager.EnableCameraEffects.Value)
             gameCamera.m_shakeIntensity += strength;
     }
 

@@ -277,7 +277,8 @@ namespace ShieldSledding
                 controller == null || !controller.IsSledding || !player || player.IsDead() || ___m_freeFly)
                 return true;
             // While sledding the game's own shake is skipped, so its intensity is decayed here by
-            // dt to match, letting earlier shake fade instead of freezing.
+            // dt to match, letting earlier shake fade instead of freezing, and is added to the
+            // speed wobble below.
             ___m_shakeIntensity = Mathf.Max(0f, ___m_shakeIntensity - dt);
             // Returning false still suppresses the game's shake when the player has camera shake
             // turned off.
@@ -288,7 +289,8 @@ namespace ShieldSledding
             // the cap as is.
             if (configuredLimit > 0f) speedLimit = Mathf.Min(speedLimit, configuredLimit);
             var amplitude = CalculateAmplitude(controller.CurrentSpeed,
-                ConfigManager.MinimumSledSpeed.Value, speedLimit, ConfigManager.CameraShakeStrength.Value);
+                ConfigManager.MinimumSledSpeed.Value, speedLimit, ConfigManager.CameraShakeStrength.Value)
+                + ___m_shakeIntensity;
             if (amplitude > 0f)
             {
                 // The two axes use slightly different frequencies so the wobble does not trace a

@@ -76,28 +76,12 @@ public class EffectsTests : HostTest
     }
 
     [Fact]
-    public void ALandingShakesTheCameraAndSpeedShakeRotatesItOnlyWithCameraShakeOn()
+    public void ALandingShakesTheCameraBeyondTheSpeedWobbleOnlyWithCameraShakeOn()
     {
         _ = Host;
         ConfigManager.CameraShakeStrength.Value = 2f;
         Player player = Riding(30f);
         GameCamera camera = Host.Camera;
-
-        // The landing of a sled jump adds to the camera's shake.
-        Host.Tap(KeyCode.Space);
-        Host.Step(0.5f);
-        Assert.False(player.IsOnGround());
-        Assert.Equal(0f, camera.m_shakeIntensity);
-        float landingShake = 0f;
-        for (int i = 0; i < 300 && !player.IsOnGround(); i++) EngineLoop.Frame();
-        for (int i = 0; i < 5; i++)
-        {
-            EngineLoop.Frame();
-            landingShake = Mathf.Max(landingShake, camera.m_shakeIntensity);
-        }
-        Assert.True(landingShake > 0.5f, $"landing shake {landingShake}");
-
-        Host.Step(1f);
         float MaxTilt()
         {
             float max = 0f;
@@ -108,8 +92,47 @@ public class EffectsTests : HostTest
             }
             return max;
         }
+        void JumpAndLand()
+        {
+            Host.Tap(KeyCode.Space);
+            Host.Step(0.5f);
+            Assert.False(player.IsOnGround());
+            for (int i = 0; i < 300 && !player.IsOnGround(); i++) EngineLoop.Frame();
+        }
+        // How far the camera is turned beyond what the speed wobble alone gives at the same
+        // moment, found by shaking the camera's own pose again with no stored intensity.
+        float BeyondSpeedWobble()
+        {
+            Quaternion shaken = camera.transform.rotation;
+            float intensity = camera.m_shakeIntensity;
+            camera.m_shakeIntensity = 0f;
+            camera.transform.rotation = Quaternion.LookRotation(player.GetLookDir());
+            camera.UpdateCameraShake(0f);
+            camera.m_shakeIntensity = intensity;
+            return Quaternion.Angle(shaken, camera.transform.rotation);
+        }
+
+        JumpAndLand();
+        // The stand-in's physics tick runs after the camera within a frame; the tick after the
+        // landing changes the speed the wobble was worked out from, so that frame is left out.
+        EngineLoop.Frame();
+        float beyond = 0f;
+        for (int i = 0; i < 5; i++)
+        {
+            EngineLoop.Frame();
+            beyond = Mathf.Max(beyond, BeyondSpeedWobble());
+        }
+        Assert.True(beyond > 0.3f, $"the landing turns the camera {beyond} degrees beyond the speed wobble");
+
+        Host.Step(2f);
+        Assert.Equal(0f, camera.m_shakeIntensity);
         Assert.True(MaxTilt() > 0.2f);
         camera.m_cameraShakeEnabled = false;
+        JumpAndLand();
+        Assert.True(MaxTilt() < 0.01f);
+        camera.m_cameraShakeEnabled = true;
+        ConfigManager.EnableCameraEffects.Value = false;
+        JumpAndLand();
         Assert.True(MaxTilt() < 0.01f);
         Assert.Equal(SledState.Sledding, ShieldSledController.Instance.State);
     }
