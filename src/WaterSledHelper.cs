@@ -156,14 +156,15 @@ namespace ShieldSledding
                     {
                         RefreshWaterLatch();
                         _belowCancelSpeedSince = -1f;
+                        _skimExitGraceUntil = Time.time + CancelGraceSeconds;
                     }
 
                     return true;
                 }
 
-                // During the short exit grace an already committed skim survives a dip below the
-                // sustain speed or a brief loss of water contact, unless the player is really
-                // under water.
+                // During the short exit grace, which each kept tick renews, an already committed skim
+                // survives a dip below the sustain speed or a brief loss of water contact, unless the
+                // player is really under water.
                 if (Time.time <= _skimExitGraceUntil && IsNearWaterBody(player) && !IsTrulySubmerged(player))
                     return true;
 

@@ -77,4 +77,24 @@ public class WaterTests : HostTest
         Assert.Equal("Water", reason);
         Assert.InRange(z, Shore, DeepFrom);
     }
+
+    [Fact]
+    public void ASkimSurvivesADipUnderTheSustainSpeedShorterThanTheGrace()
+    {
+        // The rider reaches the shore at about 11 m/s, fast enough to start a skim but soon not to start one again.
+        Player player = RidingIntoLake();
+        ConfigManager.WaterSledMinSpeed.Value = 10f;
+        for (int i = 0; i < 200 && player.transform.position.z < DeepFrom + 2f; i++) Host.Step(0.02f);
+        Assert.True(WaterSledHelper.IsSkimCommitted);
+        Assert.True(ShieldSledController.Instance.CurrentSpeed < 10f);
+        // For 0.1 s the rider is slower than the sustain speed, then fast enough again.
+        float sustain = ConfigManager.WaterSledSustainSpeed.Value;
+        ConfigManager.WaterSledSustainSpeed.Value = ShieldSledController.Instance.CurrentSpeed + 1f;
+        Host.Step(0.1f);
+        ConfigManager.WaterSledSustainSpeed.Value = sustain;
+        Host.Step(0.3f);
+        Assert.Equal(SledState.Sledding, ShieldSledController.Instance.State);
+        Assert.True(WaterSledHelper.IsSkimCommitted);
+        Assert.InRange(player.transform.position.y, Sea - 0.3f, Sea + 0.3f);
+    }
 }
