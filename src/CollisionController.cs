@@ -35,7 +35,8 @@ internal sealed class CollisionController
             return;
         }
 
-        float speed = result.HorizontalSpeed;
+        // The speed the rider hit with; a head-on stop leaves little of it after the hit.
+        float speed = Utility.HorizontalSpeed(_lastVelocity);
         if (speed < ConfigManager.CollisionSpeedThreshold.Value)
         {
             _lastVelocity = result.Velocity;

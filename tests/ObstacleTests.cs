@@ -69,9 +69,10 @@ public class ObstacleTests : HostTest
     [InlineData("Rock_4")]
     [InlineData("piece_pillar")]
     [InlineData("Beech1")]
-    public void ASolidStraightAheadStopsTheRider(string kind)
+    public void ASolidStraightAheadStopsTheRiderWithAnImpactEvent(string kind)
     {
         Player player = Riding();
+        List<Vector3> impacts = ListenForImpacts(player);
         GameObject solid;
         float front;
         if (kind == "Beech1")
@@ -94,5 +95,6 @@ public class ObstacleTests : HostTest
         float reach = player.transform.position.z + player.m_collider.radius;
         Assert.True(reach <= front + 0.1f, $"the rider stops before the {kind}: reaches {reach:F2}, its face at {front:F2}");
         Assert.True(reach > front - 1f, $"the rider rode up to the {kind}: reaches {reach:F2}, its face at {front:F2}");
+        Assert.NotEmpty(impacts);
     }
 }
