@@ -1,6 +1,7 @@
 using BepInEx.Configuration;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using UnityEngine;
 
 namespace ShieldSledding;
@@ -184,9 +185,10 @@ internal static class ShieldSpeedConfig {
                 continue;
             }
 
-            // Parsing uses the current culture, so in comma-decimal locales "20.5" may fail; the
+            // Decimals are read with a point in every culture, as commas separate the entries; the
             // outs are overwritten even on failure, but false is returned then.
-            if (float.TryParse(parts[1].Trim(), out skill0) && float.TryParse(parts[2].Trim(), out skill100)) {
+            if (float.TryParse(parts[1].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out skill0)
+                && float.TryParse(parts[2].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out skill100)) {
                 return true;
             }
         }

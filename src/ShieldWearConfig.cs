@@ -1,6 +1,7 @@
 using BepInEx.Configuration;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using UnityEngine;
 
 namespace ShieldSledding;
@@ -77,8 +78,8 @@ internal static class ShieldWearConfig {
             return false;
         }
 
-        // The first matching, parsable entry wins; matching is case-insensitive and parsing uses
-        // the current culture.
+        // The first matching, parsable entry wins; matching is case-insensitive and decimals are
+        // read with a point in every culture.
         foreach (string entry in raw.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)) {
             string[] parts = entry.Split(':');
             if (parts.Length != 2) {
@@ -89,7 +90,7 @@ internal static class ShieldWearConfig {
                 continue;
             }
 
-            if (float.TryParse(parts[1].Trim(), out wear)) {
+            if (float.TryParse(parts[1].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out wear)) {
                 return true;
             }
         }

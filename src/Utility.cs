@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using BepInEx.Configuration;
 using UnityEngine;
 
@@ -2202,8 +2203,8 @@ internal static class Utility
         }
 
         // The format is comma-separated "name:speed" pairs. Malformed pairs and unparsable numbers
-        // are skipped, and later duplicates overwrite earlier ones. Parsing uses the current
-        // culture, so a comma decimal separator would split the entry.
+        // are skipped, and later duplicates overwrite earlier ones. Decimals are read with a point
+        // in every culture, as a comma separates the pairs.
         foreach (string segment in raw.Split([','], System.StringSplitOptions.RemoveEmptyEntries))
         {
             string[] parts = segment.Split(':');
@@ -2213,7 +2214,7 @@ internal static class Utility
             }
 
             string key = parts[0].Trim();
-            if (float.TryParse(parts[1].Trim(), out float speed))
+            if (float.TryParse(parts[1].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out float speed))
             {
                 target[key] = speed;
             }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using UnityEngine;
 using Xunit;
 
@@ -32,8 +33,10 @@ public class SpeedTests : HostTest
     [Fact]
     public void AShieldAnotherAddOnPutIntoObjectDbIsRegisteredOnAwakeWithItsCustomSpeeds()
     {
-        // Its prefab name contains a vanilla one; only the registered name token tells them apart.
-        WriteConfig(Newest + "[ShieldCoastSpeeds]\nCustomModdedSpeeds = ShieldSilverDragon:7:7\n");
+        // Its prefab name contains a vanilla one; only the registered name token tells them apart. The game runs
+        // under a culture that writes decimals with a comma; the config's decimals are points all the same.
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        WriteConfig(Newest + "[ShieldCoastSpeeds]\nCustomModdedSpeeds = ShieldSilverDragon:7.5:7.5\n");
         _ = Host;
         Log.Clear();
         // The world loads again: a new ObjectDB with the vanilla items and the other add-on's shield.
@@ -48,6 +51,6 @@ public class SpeedTests : HostTest
         Assert.Contains(Log, l => l.Contains("ObjectDB has 5 eligible shields and two-handed weapons (1 auto-registered)"));
 
         Player player = Riding(25f, "ShieldSilverDragon");
-        Assert.Equal(7f, TopSpeed(player), 0.3f);
+        Assert.Equal(7.5f, TopSpeed(player), 0.3f);
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using BepInEx.Logging;
 using UnityEngine;
@@ -21,6 +22,9 @@ public abstract class HostTest : IDisposable
 
     /// <summary>The text of every line the add-on logged during the test.</summary>
     protected readonly List<string> Log = new();
+
+    /// <summary>A test may run the game under another culture; it is put back after.</summary>
+    private readonly CultureInfo _culture = CultureInfo.CurrentCulture;
 
     protected HostTest() => ManualLogSource.Logged += Listen;
 
@@ -58,6 +62,7 @@ public abstract class HostTest : IDisposable
     public void Dispose()
     {
         ManualLogSource.Logged -= Listen;
+        CultureInfo.CurrentCulture = _culture;
         _host?.Stop();
         // The game's saved preferences outlive a host (a rebind is kept there); each test leaves none.
         PlatformPrefs.DeleteAll();

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using UnityEngine;
 using Xunit;
@@ -57,5 +58,20 @@ public class WearTests : HostTest
         Host.Step(2f);
         Assert.True(player.IsOnGround());
         Assert.True(before - shield.m_durability > 1f, $"landing wore {before - shield.m_durability}");
+    }
+
+    [Fact]
+    public void AModdedShieldWearsAsCustomModdedWearSaysUnderACommaDecimalCulture()
+    {
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        WriteConfig("[General]\nConfigSchemaVersion = 53\n\n[ShieldWear]\nCustomModdedWear = ShieldMoonstone:1.5\n");
+        Host.Db.m_items.Add(Host.MakeShield("ShieldMoonstone", "$item_shield_moonstone", 300f));
+        Player player = Riding(20f, "ShieldMoonstone");
+        ItemDrop.ItemData shield = player.m_leftItem;
+        ConfigManager.DurabilityPerMeter.Value = 0f;
+        ConfigManager.DurabilityPerSecond.Value = 1f;
+        float before = shield.m_durability;
+        Host.Step(1f);
+        Assert.Equal(1.5f, before - shield.m_durability, 0.05f);
     }
 }
