@@ -10,20 +10,22 @@ internal sealed class GhostPlayback : MonoBehaviour
     private GhostFrame[] _frames;
     private int _index;
     private float _startTime;
+    private Material _material;
 
     internal void Initialize(GhostFrame[] frames)
     {
         _frames = frames;
         _index = 0;
         _startTime = Time.time;
-        TryCreateGhostVisual(transform);
+        _material = TryCreateGhostVisual(transform);
     }
 
-    private static void TryCreateGhostVisual(Transform parent)
+    /// <summary>Gives the material made for the ghost, which goes with it, or null without a visual.</summary>
+    private static Material TryCreateGhostVisual(Transform parent)
     {
         var shader = FindGhostShader();
         if (shader == null)
-            return;
+            return null;
 
         // Collider is removed so the ghost cannot block or hit anything.
         var body = GameObject.CreatePrimitive(PrimitiveType.Capsule);
@@ -38,7 +40,7 @@ internal sealed class GhostPlayback : MonoBehaviour
         if (renderer == null)
         {
             Destroy(body);
-            return;
+            return null;
         }
 
         var mat = new Material(shader);
@@ -48,6 +50,7 @@ internal sealed class GhostPlayback : MonoBehaviour
         else
             mat.color = ghostColor;
         renderer.material = mat;
+        return mat;
     }
 
     private static Shader FindGhostShader()
@@ -90,5 +93,11 @@ internal sealed class GhostPlayback : MonoBehaviour
         // Lingers one second on the final frame before removing itself.
         if (_index >= _frames.Length - 1 && elapsed > _frames[_frames.Length - 1].Time + 1f)
             Destroy(gameObject);
+    }
+
+    private void OnDestroy()
+    {
+        if (_material != null)
+            Destroy(_material);
     }
 }
