@@ -14,6 +14,8 @@ namespace ShieldSledding
     {
         private static float _smoothedSurfaceY;
         private static bool _hasSmoothedSurface;
+        /// <summary>Time.time of the last blend, so the many reads within one step blend once.</summary>
+        private static float _smoothedAt = -1f;
         private static float _waterLatchUntil;
         /// <summary>
         /// -1 means speed is not currently below the sustain threshold; any other value is the
@@ -1005,8 +1007,9 @@ namespace ShieldSledding
                 _smoothedSurfaceY = raw;
                 _hasSmoothedSurface = true;
             }
-            else
+            else if (_smoothedAt != Time.time)
             {
+                _smoothedAt = Time.time;
                 var dt = Mathf.Max(Time.deltaTime, 0.001f);
                 var delta = raw - _smoothedSurfaceY;
                 // ~70 ms time constant; large steps blend faster.
