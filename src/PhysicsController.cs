@@ -168,10 +168,10 @@ namespace ShieldSledding
          if (IsAirborneForPhysics(player))
             return false;
 
-         if (!Utility.TryGetSledGround(player, out GroundSample ground, 0.38f)
+         if (!Utility.TryGetSledGround(player, out GroundSample ground, Utility.SledGroundContactMax)
              && !Utility.TryProbeGroundBelow(player, 1.5f, out ground))
             return false;
-         if (Utility.GetFeetHeightAboveGround(player, ground) > 0.34f)
+         if (Utility.GetFeetHeightAboveGround(player, ground) > Utility.SledJumpFeetMax)
             return false;
          if (!ground.IsWaterSurface && Utility.IsSeparatingFromGround(_lastVelocity, in ground, 0.35f))
             return false;
@@ -250,7 +250,7 @@ namespace ShieldSledding
       && Utility.TryGetTerrainHeightPublic(player.transform.position, out float terrainY))
    {
       float feetGap = Utility.GetFeetPosition(player).y - terrainY;
-         if (feetGap >= -0.08f && feetGap <= 0.38f)
+         if (feetGap >= -0.08f && feetGap <= Utility.SledGroundContactMax)
             return false;
       }
 
@@ -258,10 +258,10 @@ namespace ShieldSledding
       if (!Utility.TryProbeGroundBelow(player, supportDistance, out GroundSample ground))
          return true;
 
-         if (Utility.GetFeetHeightAboveGround(player, ground) > 0.38f)
+         if (Utility.GetFeetHeightAboveGround(player, ground) > Utility.SledGroundContactMax)
             return true;
 
-         return Utility.IsSeparatingFromGround(_lastVelocity, in ground, 0.45f);
+         return Utility.IsSeparatingFromGround(_lastVelocity, in ground, Utility.SledAirborneSeparation);
       }
 
       internal void Reset(Player player)
@@ -566,9 +566,9 @@ namespace ShieldSledding
       internal void PrepareSledStart(Player player, Vector3 seedVelocity,
          in GroundSample ground, ItemDrop.ItemData shield)
       {
-      float startCap = ShieldSpeedRegistry.EstimateNaturalSpeed(in ground, player, shield);
+      float naturalSpeed = ShieldSpeedRegistry.EstimateNaturalSpeed(in ground, player, shield);
       float coastCap = ShieldSpeedRegistry.GetSoftCoastHardCap(player, shield);
-      float startHardCap = coastCap > 0.5f ? coastCap : startCap;
+      float startHardCap = coastCap > 0.5f ? coastCap : naturalSpeed;
       if (startHardCap > 0.5f && seedVelocity.magnitude > startHardCap)
          seedVelocity = seedVelocity.normalized * startHardCap;
       _lastVelocity = seedVelocity;
@@ -588,9 +588,8 @@ namespace ShieldSledding
       // Startup window length depends on how fast the mount already moves:
       // longest on a standing mount, none on a moving mount.
       float seedSpeed = seedVelocity.magnitude;
-      float fullNaturalSpeed = startCap;
-      float seedRatio = fullNaturalSpeed > 0.5f
-         ? Mathf.Clamp01(seedSpeed / fullNaturalSpeed)
+      float seedRatio = naturalSpeed > 0.5f
+         ? Mathf.Clamp01(seedSpeed / naturalSpeed)
          : 0f;
       if (seedSpeed > 0.4f || seedRatio >= 0.2f)
          _sledStartDuration = 0f;
@@ -598,10 +597,10 @@ namespace ShieldSledding
          _sledStartDuration = 0.12f;
       else
       {
-         const float shortWindow = 0.5f;
-         const float longWindow = 0.18f;
+         const float standstillWindow = 0.5f;
+         const float slowMountWindow = 0.18f;
          // seedRatio² eases the window from 0.5 at standstill toward 0.18; ratio 0.1 gives ≈0.497.
-         _sledStartDuration = Mathf.Lerp(shortWindow, longWindow, seedRatio * seedRatio);
+         _sledStartDuration = Mathf.Lerp(standstillWindow, slowMountWindow, seedRatio * seedRatio);
       }
       _sledStartGraceUntil = Time.time + _sledStartDuration;
       if (seedSpeed > 0.4f)
@@ -734,9 +733,9 @@ namespace ShieldSledding
          if (_visualMesh == null)
             return;
 
-         float alpha = Time.fixedDeltaTime;
-         float t = alpha > 0.00001f
-            ? Mathf.Clamp01((Time.time - _renderFixedTime) / alpha)
+         float fixedStep = Time.fixedDeltaTime;
+         float t = fixedStep > 0.00001f
+            ? Mathf.Clamp01((Time.time - _renderFixedTime) / fixedStep)
             : 1f;
          Vector3 bodyPos = Vector3.LerpUnclamped(_interpFromPos, _interpToPos, t);
          Quaternion bodyRot = Quaternion.SlerpUnclamped(
@@ -898,7 +897,7 @@ namespace ShieldSledding
          // body is kinematic and moved by position.
          Vector3 velocity = _bodyTuned ? _lastVelocity : body.linearVelocity;
          WaterSledHelper.BeginPhysicsTick(player, Utility.HorizontalSpeed(velocity));
-         bool hasGround = Utility.TryGetSledGround(player, out GroundSample rawGround, 0.38f);
+         bool hasGround = Utility.TryGetSledGround(player, out GroundSample rawGround, Utility.SledGroundContactMax);
          bool onBuiltPiece = hasGround && !rawGround.IsWaterSurface
             && Utility.IsBuiltSledSurface(rawGround.Collider);
          GroundSample ground = rawGround;
@@ -1099,7 +1098,7 @@ namespace ShieldSledding
                }
                else if (!hasEntryFloor && !inStartGrace && nearlyFlat)
                {
-                  float flatBrake = brake ? 1f : 0.35f;
+                  float flatBrake = brake ? 1f : ConfigManager.CoastFlatDecelScale;
                   if (!brake && carryBlend > 0.001f)
                      flatBrake *= Mathf.Lerp(1f, 0.25f, carryBlend);
                   velocity -= slideHeading * (ConfigManager.FlatDeceleration.Value * flatBrake * dt);
@@ -1154,11 +1153,11 @@ namespace ShieldSledding
                   bool inStartupGrip = inStartGrace && !brake && downhillPull;
                   if (!inStartupGrip)
                   {
-                     float brakeMultiplier = brake ? 1f : 0.28f;
+                     float brakeMultiplier = brake ? 1f : ConfigManager.CoastFrictionScale;
                      if (!brake && downhillAlignment > 0.15f && ny > 0.01f)
                      {
                         float backSpeed = Mathf.Clamp01((downhillAlignment - 0.15f) / 0.85f);
-                        float brakeScale = Mathf.Lerp(1f, 0.38f, backSpeed);
+                        float brakeScale = Mathf.Lerp(1f, ConfigManager.ClimbFrictionScale, backSpeed);
                         if (carryBlend > 0.001f)
                            brakeScale *= Mathf.Lerp(1f, 0.55f, carryBlend);
                         brakeMultiplier *= brakeScale;
@@ -1200,7 +1199,7 @@ namespace ShieldSledding
                }
 
                ClampToBoardHardCap(ref velocity, softCoastCap);
-               ApplyGroundClearance(player, ground, ref velocity, dt);
+               RemoveIntoGroundVelocity(player, ground, ref velocity, dt);
 
                if (!onBuiltPiece)
                   ApplySoftGroundFollow(player, in ground, ref velocity, dt);
@@ -1251,7 +1250,7 @@ namespace ShieldSledding
 
          // Feet still within 0.38 of terrain near liquid keep downward settle during the sweep, so
          // the rider does not float off the shore.
-         bool wasNearRimgelt = !preferWaterLock
+         bool nearShoreTerrain = !preferWaterLock
             && !Utility.IsInInterior(player)
             && WaterSledHelper.IsLiquidNearPlayer(player)
             && Utility.TryGetTerrainHeightPublic(player.transform.position, out float preApplyTerrain)
@@ -1259,7 +1258,7 @@ namespace ShieldSledding
          Vector3 preApplyPos = body != null ? body.position : player.transform.position;
          ApplySimulatedMotion(
             player, body, ref velocity, dt, false,
-            allowDownwardSettle: (onGround || wasNearRimgelt) && !preferWaterLock,
+            allowDownwardSettle: (onGround || nearShoreTerrain) && !preferWaterLock,
             waterSkimming: preferWaterLock,
             waterSurfaceY: committingWaterSkim ? ground.WaterSurfaceY : float.NaN,
             onBuiltPiece: onBuiltPiece && onGround);
@@ -1267,7 +1266,7 @@ namespace ShieldSledding
          Vector3 postApplyPos = body != null ? body.position : player.transform.position;
          Vector3 appliedHorizontal = Utility.Flatten(postApplyPos - preApplyPos);
          float appliedHorizontalDelta = appliedHorizontal.magnitude;
-         float feetYAfterSweep = postApplyPos.y - preApplyPos.y;
+         float sweepShiftY = postApplyPos.y - preApplyPos.y;
 
          if (onGround && !preferWaterLock && body != null)
          {
@@ -1364,14 +1363,13 @@ namespace ShieldSledding
              && Time.time >= _yJitterLogUntil
              && WaterSledHelper.IsLiquidNearPlayer(player))
          {
-            float signedFeetDelta = groundShiftY;
-            float jitterMag = Mathf.Abs(signedFeetDelta);
+            float jitterMag = Mathf.Abs(groundShiftY);
             float speedNow = Utility.HorizontalSpeed(velocity);
             float minSpd = ConfigManager.MinimumSledSpeed?.Value ?? 0f;
             if (jitterMag > 0.08f && speedNow > minSpd + 0.5f)
             {
                _yJitterLogUntil = Time.time + 1f;
-               LogShoreYJitter(player, signedFeetDelta, gapBefore, preGroundRideNy, speedNow, in ground);
+               LogShoreYJitter(player, groundShiftY, gapBefore, preGroundRideNy, speedNow, in ground);
                if (jitterMag > 0.15f)
                   SledTickTrace.TryDump("shore Y jitter");
             }
@@ -1395,7 +1393,7 @@ namespace ShieldSledding
             onGround,
             velocity,
             appliedHorizontalDelta,
-            feetYAfterSweep,
+            sweepShiftY,
             depenDelta,
             groundShiftY,
             rescueChangeY);
@@ -1470,11 +1468,11 @@ namespace ShieldSledding
             smoothFactor = Mathf.Clamp01(smoothFactor * deltaScale);
 
             // Opposing downhill directions: converge faster.
-            Vector3 dSm = Vector3.ProjectOnPlane(Vector3.down, _smoothedGroundNormal);
-            Vector3 dRaw = Vector3.ProjectOnPlane(Vector3.down, raw.Normal);
-            if (dSm.sqrMagnitude > 0.0001f
-                && dRaw.sqrMagnitude > 0.0001f
-                && Vector3.Dot(dSm.normalized, dRaw.normalized) < 0.25f)
+            Vector3 smoothedDownhill = Vector3.ProjectOnPlane(Vector3.down, _smoothedGroundNormal);
+            Vector3 rawDownhill = Vector3.ProjectOnPlane(Vector3.down, raw.Normal);
+            if (smoothedDownhill.sqrMagnitude > 0.0001f
+                && rawDownhill.sqrMagnitude > 0.0001f
+                && Vector3.Dot(smoothedDownhill.normalized, rawDownhill.normalized) < 0.25f)
             {
                float opposeSmoothing = liquidNear ? 28f : 18f;
                smoothFactor = Mathf.Max(
@@ -1550,9 +1548,9 @@ namespace ShieldSledding
             desiredNormal = Mathf.Min(desiredNormal, -2.5f);
 
          // Move the normal velocity toward closing the float gap at a bounded rate.
-         float icePickup = 28f * Mathf.Max(dt, 0.001f);
-         float blend = Mathf.MoveTowards(normalVelocity, desiredNormal, icePickup);
-         velocity += surfaceNormal * (blend - normalVelocity);
+         float maxNormalChange = 28f * Mathf.Max(dt, 0.001f);
+         float newNormalVelocity = Mathf.MoveTowards(normalVelocity, desiredNormal, maxNormalChange);
+         velocity += surfaceNormal * (newNormalVelocity - normalVelocity);
       }
 
    /// <summary>
@@ -1746,9 +1744,9 @@ namespace ShieldSledding
          return;
       }
 
-      float error = Utility.GetFeetHeightAboveGround(player, ground);
+      float feetAboveGround = Utility.GetFeetHeightAboveGround(player, ground);
       const float rescueThreshold = -0.02f;
-      if (error >= rescueThreshold)
+      if (feetAboveGround >= rescueThreshold)
          return;
 
       float clearance = Mathf.Clamp(
@@ -1879,10 +1877,10 @@ namespace ShieldSledding
       float castRadius = Mathf.Max(0.08f, radius * (waterSkimming ? 0.85f : interiorZone ? 0.95f : 0.88f));
       int maximumPasses = interiorZone ? 4 : 3;
          int layerMask = Utility.GetObstacleLayerMask();
-         float statusY = Utility.GetFeetPosition(player).y;
-         float terrainStatusY = statusY;
+         float feetY = Utility.GetFeetPosition(player).y;
+         float terrainY = feetY;
          if (Utility.TryGetTerrainHeightPublic(player.transform.position, out float terrainSample))
-            terrainStatusY = terrainSample;
+            terrainY = terrainSample;
 
          Vector3 accepted = Vector3.zero;
          Vector3 remaining = delta;
@@ -1923,7 +1921,7 @@ namespace ShieldSledding
             if (initialOverlap)
             {
                Vector3 overlapPoint = (point1 + point2) * 0.5f;
-               overlapPoint.y = statusY;
+               overlapPoint.y = feetY;
                hit.point = overlapPoint;
             }
             // An overlap with terrain at the start is ignored, because the separate ground solver
@@ -1958,7 +1956,7 @@ namespace ShieldSledding
                // returned by ComputePenetration is used in its place.
                hit.normal = penetrationDir.normalized;
                bool wantsHardOverlapBlock = IsLegitHardOverlapBlocker(
-                  hit.collider, interiorZone, statusY, terrainStatusY);
+                  hit.collider, interiorZone, feetY, terrainY);
                if (!wantsHardOverlapBlock)
                {
                   RecordSweepSummary(hit.collider, true, false, hit.normal.y, softPassCount);
@@ -1968,14 +1966,14 @@ namespace ShieldSledding
             }
 
             bool blocks = (waterSkimming && !float.IsNaN(waterSurfaceY)
-               ? IsWaterSkimBlockingSolid(in hit, waterSurfaceY, statusY)
+               ? IsWaterSkimBlockingSolid(in hit, waterSurfaceY, feetY)
                : interiorZone
-                  ? IsInteriorBlockingSolid(in hit, statusY)
-                  : IsHardBlockingWall(in hit, direction, statusY, terrainStatusY));
+                  ? IsInteriorBlockingSolid(in hit, feetY)
+                  : IsHardBlockingWall(in hit, direction, feetY, terrainY));
             if (blocks
                 && !interiorZone
                 && !waterSkimming
-                && IsOutdoorGroundRubble(in hit, statusY, terrainStatusY))
+                && IsOutdoorGroundRubble(in hit, feetY, terrainY))
             {
                blocks = false;
             }
@@ -1986,21 +1984,21 @@ namespace ShieldSledding
                bool waterTerrainOverlap = waterSkimming
                   && !float.IsNaN(waterSurfaceY)
                   && hit.point.y < waterSurfaceY - 0.15f
-                  && hit.point.y < statusY - 0.35f;
+                  && hit.point.y < feetY - 0.35f;
                bool builtStructure = Utility.IsBuiltStructureObstacle(hit.collider);
                bool wallLike = Utility.IsWallLikeObstacle(hit.collider);
                bool beeswaxSealed = Utility.IsBeeswaxSealedObstacle(hit.collider);
                bool tallOutdoorPillar = !initialOverlap
-                  && hit.collider.bounds.max.y - statusY >= 1.15f
+                  && hit.collider.bounds.max.y - feetY >= 1.15f
                   && hit.normal.y < 0.4f;
-               bool hardFlat = !interiorZone
+               bool groundRubble = !interiorZone
                   && !waterSkimming
-                  && IsOutdoorGroundRubble(in hit, statusY, terrainStatusY);
+                  && IsOutdoorGroundRubble(in hit, feetY, terrainY);
 
                // Terrain hit below hip height is treated as ground, which the feet solver will
                // fit, so the whole remaining move is accepted.
                if (!waterSkimming && !interiorZone && terrainHit
-                   && hit.point.y <= statusY + 0.45f)
+                   && hit.point.y <= feetY + 0.45f)
                {
                   RecordSweepSummary(hit.collider, initialOverlap, false, hit.normal.y, softPassCount);
                   accepted += remaining;
@@ -2008,13 +2006,13 @@ namespace ShieldSledding
                }
 
                bool shipHull = Utility.IsShipObstacle(hit.collider);
-               bool largeOutdoorSolid = IsLargeOutdoorSolid(hit.collider, statusY, terrainStatusY);
+               bool largeOutdoorSolid = IsLargeOutdoorSolid(hit.collider, feetY, terrainY);
 
                // Surfaces that can be walked on are advanced to and slid along, not treated as a
                // stop. This covers a normal y of at least 0.2 on interior floors, terrain, built
                // pieces, ships, the tops of large solids (normal y of at least 0.5), or a hit near
                // the water surface while skimming.
-               if (!waterTerrainOverlap && !wallLike && !hardFlat
+               if (!waterTerrainOverlap && !wallLike && !groundRubble
                    && hit.normal.y >= 0.2f
                    && (interiorZone || terrainHit || builtStructure || shipHull
                        || (largeOutdoorSolid && hit.normal.y >= 0.5f)
@@ -2036,7 +2034,7 @@ namespace ShieldSledding
                   continue;
                }
 
-               if (hardFlat
+               if (groundRubble
                    || !(builtStructure || wallLike || beeswaxSealed || tallOutdoorPillar
                         || Utility.IsTreeLikeObstacle(hit.collider) || shipHull
                         || largeOutdoorSolid)
@@ -2359,10 +2357,10 @@ namespace ShieldSledding
                continue;
             }
 
-            bool builtSloped = Utility.IsBuiltSledSurface(obstacle);
+            bool builtSledSurface = Utility.IsBuiltSledSurface(obstacle);
             // A push mainly upward out of a low non-built lip (top within 0.55 of the feet) is
             // skipped. The ground solver fits the feet onto such lips.
-            if (!builtSloped && direction.y > 0.55f
+            if (!builtSledSurface && direction.y > 0.55f
                 && obstacle.bounds.max.y <= feetY + 0.55f)
             {
                // Low non-built lips pushing upward are not worth a correction.
@@ -2370,7 +2368,7 @@ namespace ShieldSledding
             }
 
             bool mostlyHorizontal = direction.y < 0.45f;
-            bool builtStructure = Utility.IsBuiltStructureObstacle(obstacle) || builtSloped;
+            bool builtStructure = Utility.IsBuiltStructureObstacle(obstacle) || builtSledSurface;
             bool wallLike = Utility.IsWallLikeObstacle(obstacle);
             bool beeswaxSealed = Utility.IsBeeswaxSealedObstacle(obstacle);
             bool treeLike = Utility.IsTreeLikeObstacle(obstacle);
@@ -2388,7 +2386,7 @@ namespace ShieldSledding
             // or sink the rider.
             if (direction.y < 0.35f)
                correction.y *= 0.15f;
-            else if (builtSloped && direction.y > 0.55f)
+            else if (builtSledSurface && direction.y > 0.55f)
             {
                // An upward push out of a sloped built piece is made mostly vertical, with 20% of
                // its horizontal part, and its height is limited to 1.25. This lifts the rider onto
@@ -2531,8 +2529,8 @@ namespace ShieldSledding
          if (oppose < 0.5f)
             return false;
 
-         float rise = hit.collider.bounds.max.y;
-         float top = Mathf.Max(hit.point.y, rise);
+         float boundsTopY = hit.collider.bounds.max.y;
+         float top = Mathf.Max(hit.point.y, boundsTopY);
          float aboveFeet = top - feetY;
          float aboveTerrain = top - terrainY;
          float pointRise = hit.point.y - feetY;
@@ -2631,7 +2629,7 @@ namespace ShieldSledding
          $"Shield Sledding: slow hitch speed={speed:F1} "
          + $"claimed={claimedHoriz * 100f:F0}cm "
          + $"moved={movedHoriz * 100f:F0}cm ground='{groundName}' "
-         + $"sweep=[{PhysicsController.LastSweepSummary}] overlaps=[{overlaps}]");
+         + $"sweep=[{LastSweepSummary}] overlaps=[{overlaps}]");
    }
 
    internal struct SweepRecord
@@ -2678,8 +2676,8 @@ namespace ShieldSledding
          return "none";
 
       CapsuleCollider playerCol = player.m_collider;
-      System.Collections.Generic.List<string> names =
-         new System.Collections.Generic.List<string>(overlaps.Length);
+      List<string> names =
+         new List<string>(overlaps.Length);
       foreach (Collider col in overlaps)
       {
          if (col == null || col == playerCol || Utility.IsTerrainCollider(col))
@@ -2709,7 +2707,7 @@ namespace ShieldSledding
          $"Shield Sledding: shore Y jitter Δfeet={sign}{signedFeetDelta * 100f:F0}cm "
          + $"preGap={preGap * 100f:F0}cm rideNy={rideNy:F2} speed={speed:F1} "
          + $"feetY={feetY:F2} terrainY={terrainY} ground='{groundName}' "
-         + $"sweep=[{PhysicsController.LastSweepSummary}] soft=[{softSolids}]");
+         + $"sweep=[{LastSweepSummary}] soft=[{softSolids}]");
    }
 
    private static bool HasOutdoorSoftSolidOverlap(Player player)
@@ -2763,8 +2761,8 @@ namespace ShieldSledding
       float terrainY = feetY;
       Utility.TryGetTerrainHeightPublic(player.transform.position, out terrainY);
 
-      System.Collections.Generic.List<string> names =
-         new System.Collections.Generic.List<string>(4);
+      List<string> names =
+         new List<string>(4);
       foreach (Collider col in overlaps)
       {
          if (col == null || col == playerCol)
@@ -2829,7 +2827,7 @@ namespace ShieldSledding
       /// This removes only the part of velocity going into the ground along the normal, leaving
       /// movement along the surface untouched.
       /// </summary>
-      private static void ApplyGroundClearance(Player player, GroundSample ground,
+      private static void RemoveIntoGroundVelocity(Player player, GroundSample ground,
          ref Vector3 velocity, float dt)
       {
          float intoGround = Vector3.Dot(velocity, -ground.Normal);
