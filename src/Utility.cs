@@ -63,10 +63,9 @@ internal static class Utility
     /// Otherwise speed is measured along the surface normal, so leaving a slope sideways also
     /// counts.
     /// </summary>
-    internal static bool IsSeparatingFromGround(Vector3 velocity, in GroundSample ground, float threshold = 0.45f)
+    internal static bool IsSeparatingFromGround(Vector3 velocity, in GroundSample ground, float threshold = SledAirborneSeparation)
     {
-        Vector3 normal = ground.Normal;
-        return normal.sqrMagnitude < 0.01f ? velocity.y > threshold : Vector3.Dot(velocity, ground.Normal) > threshold;
+        return ground.Normal.sqrMagnitude < 0.01f ? velocity.y > threshold : Vector3.Dot(velocity, ground.Normal) > threshold;
     }
 
     internal static bool IsSledGrounded(Player? player)
@@ -79,7 +78,7 @@ internal static class Utility
         ShieldSledController? sled = ShieldSledController.Instance;
         if (sled is { IsSledding: true })
         {
-            return TryGetSledGround(player, out _, Utility.SledGroundContactMax);
+            return TryGetSledGround(player, out _, SledGroundContactMax);
         }
 
         if (!player.IsOnGround())
@@ -224,7 +223,7 @@ internal static class Utility
         ShieldSledController? sled = ShieldSledController.Instance;
         if (sled is { IsSledding: true })
         {
-            return !TryGetSledGround(player, out _, Utility.SledGroundContactMax);
+            return !TryGetSledGround(player, out _, SledGroundContactMax);
         }
 
         Rigidbody? body = GetBody(player);
@@ -278,8 +277,8 @@ internal static class Utility
     /// <summary>Root Y so feet bottom rests on ground when the root transform drives the position.</summary>
     internal static Vector3 GetRootPositionForFeetOnGround(Player? player, GroundSample ground, float feetClearance)
     {
-        Vector3 look = player != null ? player.transform.position : ground.Point;
-        Vector3 currentOffset = GetFeetPosition(player) - look;
+        Vector3 rootPosition = player != null ? player.transform.position : ground.Point;
+        Vector3 currentOffset = GetFeetPosition(player) - rootPosition;
         // Keeps the current root-to-feet offset, so the feet land feetClearance above the ground
         // point along its normal.
         return ground.Point + ground.Normal * feetClearance - currentOffset;
@@ -753,7 +752,7 @@ internal static class Utility
         }
         else
         {
-            hasGround = TryGetSledGround(player, out ground, Utility.SledGroundContactMax);
+            hasGround = TryGetSledGround(player, out ground, SledGroundContactMax);
         }
 
         if (hasGround && ground.Normal.sqrMagnitude > 0.01f)
@@ -905,7 +904,7 @@ internal static class Utility
         if (!builtSurface && !iceSurface && TryGetSolidHeight(feetNow, out float solidY, out Vector3 solidNormal)
             && IsSolidHeightUsableAsGround(solidY, feetNow.y, point.y))
         {
-            float solidGain = point.y - solidY;
+            float hitAboveSolid = point.y - solidY;
             // Feet sunk below the solid height by more than 0.02 and at most 1.15 get lifted back
             // onto it.
             bool solidBelowFeet = feetNow.y < solidY - 0.02f && solidY - feetNow.y <= 1.15f;
@@ -913,10 +912,10 @@ internal static class Utility
             // The hit is up to 1.2 above the solid height on a non-terrain collider near the feet,
             // such as a clutter mesh over the ground. In that case the solid ground is used
             // instead.
-            bool outsideClutterCollider = solidNearFeet && solidGain > 0.02f && solidGain < 1.2f && !IsTerrainCollider(collider);
+            bool outsideClutterCollider = solidNearFeet && hitAboveSolid > 0.02f && hitAboveSolid < 1.2f && !IsTerrainCollider(collider);
             // A steep hit (normal.y under 0.75) standing up to 1.2 above the solid height is
             // treated as a stump to ride past, not to climb.
-            bool liftOverStump = solidNearFeet && solidGain > 0.02f && solidGain < 1.2f && normal.y < 0.75f;
+            bool liftOverStump = solidNearFeet && hitAboveSolid > 0.02f && hitAboveSolid < 1.2f && normal.y < 0.75f;
             if (solidBelowFeet || outsideClutterCollider || liftOverStump)
             {
                 point = new Vector3(feetNow.x, solidY, feetNow.z);
@@ -1387,11 +1386,10 @@ internal static class Utility
 
         if (count <= 0)
         {
-            RaycastHit sphereHit;
             // A thin ray can slip through gaps between colliders. This 0.18 radius sphere is only
             // a fallback when the ray hit nothing, and it must still pass the same acceptance
             // test.
-            if (Physics.SphereCast(origin, 0.18f, Vector3.down, out sphereHit, distance, mask, QueryTriggerInteraction.Ignore)
+            if (Physics.SphereCast(origin, 0.18f, Vector3.down, out RaycastHit sphereHit, distance, mask, QueryTriggerInteraction.Ignore)
                 && IsAcceptableGroundHit(sphereHit, feetY))
             {
                 best = sphereHit;
@@ -1412,11 +1410,11 @@ internal static class Utility
             }
 
             // Built surfaces (ramps, bridges, stone platforms) carry sled above.
-            float heightGain = feetY - hit.point.y;
+            float depthBelowFeet = feetY - hit.point.y;
             // Lower cost wins. Cost starts as vertical distance from the feet plus 2.5 per unit
             // the normal leans off vertical; a hit 0.1 below the feet with normal.y 0.9 costs 0.1
             // + 0.25 = 0.35 before the surface adjustments below.
-            float cost = Mathf.Abs(heightGain) + (1f - Mathf.Clamp01(hit.normal.y)) * 2.5f;
+            float cost = Mathf.Abs(depthBelowFeet) + (1f - Mathf.Clamp01(hit.normal.y)) * 2.5f;
             if (IsBuiltSledSurface(hit.collider))
             {
                 // A built surface gets a 1.1 bonus, so a ramp 0.5 below the feet (cost about 0.5)
@@ -1437,14 +1435,14 @@ internal static class Utility
                 cost -= 2.2f;
             }
 
-            // heightGain is negative when the hit is above the feet. For non-ice hits that is
+            // depthBelowFeet is negative when the hit is above the feet. For non-ice hits that is
             // penalised by 2.5 plus the rise, so a surface 0.2 above the feet costs at least 2.7
             // more; ice above the feet instead gets a further bonus.
-            if (heightGain < -0.02f)
+            if (depthBelowFeet < -0.02f)
             {
                 if (!IsIceRideSurface(hit.collider))
                 {
-                    cost += 2.5f + (-heightGain);
+                    cost += 2.5f + (-depthBelowFeet);
                 }
                 else
                 {
@@ -1532,37 +1530,37 @@ internal static class Utility
         // not ice, even if a lower level matched nothing.
         for (int depth = 0; depth < 6 && t != null; depth++, t = t.parent)
         {
-            string n = t.name;
-            if (string.IsNullOrEmpty(n))
+            string name = t.name;
+            if (string.IsNullOrEmpty(name))
             {
                 continue;
             }
 
-            string l = n.ToLowerInvariant();
-            if (l.Contains("projectile", System.StringComparison.Ordinal)
-                || l.Contains("vfx_", System.StringComparison.Ordinal)
-                || l.Contains("fx_", System.StringComparison.Ordinal))
+            string lowerName = name.ToLowerInvariant();
+            if (lowerName.Contains("projectile", System.StringComparison.Ordinal)
+                || lowerName.Contains("vfx_", System.StringComparison.Ordinal)
+                || lowerName.Contains("fx_", System.StringComparison.Ordinal))
             {
                 return false;
             }
 
-            if (l.Contains("ice1", System.StringComparison.Ordinal)
-                || l.Contains("ice2", System.StringComparison.Ordinal)
-                || l.Contains("iceblocker", System.StringComparison.Ordinal)
-                || l.Contains("ice_rock", System.StringComparison.Ordinal)
-                || l == "ice"
-                || l.StartsWith("ice(", System.StringComparison.Ordinal))
+            if (lowerName.Contains("ice1", System.StringComparison.Ordinal)
+                || lowerName.Contains("ice2", System.StringComparison.Ordinal)
+                || lowerName.Contains("iceblocker", System.StringComparison.Ordinal)
+                || lowerName.Contains("ice_rock", System.StringComparison.Ordinal)
+                || lowerName == "ice"
+                || lowerName.StartsWith("ice(", System.StringComparison.Ordinal))
             {
                 return true;
             }
 
             // Any other name with "ice" counts unless it also names a weapon or claw. This also
             // matches words that merely contain the letters, such as "slice" or "device".
-            if (l.Contains("ice", System.StringComparison.Ordinal)
-                && !l.Contains("staff", System.StringComparison.Ordinal)
-                && !l.Contains("arrow", System.StringComparison.Ordinal)
-                && !l.Contains("bolt", System.StringComparison.Ordinal)
-                && !l.Contains("claw", System.StringComparison.Ordinal))
+            if (lowerName.Contains("ice", System.StringComparison.Ordinal)
+                && !lowerName.Contains("staff", System.StringComparison.Ordinal)
+                && !lowerName.Contains("arrow", System.StringComparison.Ordinal)
+                && !lowerName.Contains("bolt", System.StringComparison.Ordinal)
+                && !lowerName.Contains("claw", System.StringComparison.Ordinal))
             {
                 return true;
             }
@@ -1591,7 +1589,7 @@ internal static class Utility
                 || name.IndexOf("Heightmap", System.StringComparison.OrdinalIgnoreCase) >= 0);
     }
 
-    internal static bool TryGetSledGround(Player? player, out GroundSample ground, float contactThreshold = 0.38f)
+    internal static bool TryGetSledGround(Player? player, out GroundSample ground, float contactThreshold = SledGroundContactMax)
     {
         ground = default;
         if (player == null)
@@ -1658,8 +1656,8 @@ internal static class Utility
             if (waterDelta <= 1.35f && waterDelta >= -2.35f)
             {
                 float emergentLand = WaterSledHelper.GetEmergentLandYFromRidePlane(player, ground.WaterSurfaceY);
-                if (TryGetTerrainHeightPublic(GetFeetPosition(player), out float solidH) && solidH > emergentLand
-                    && GetFeetPosition(player).y >= solidH - 0.35f)
+                if (TryGetTerrainHeightPublic(GetFeetPosition(player), out float terrainH) && terrainH > emergentLand
+                    && GetFeetPosition(player).y >= terrainH - 0.35f)
                 {
                     WaterSledHelper.ClearSkimForLandTransition();
                 }
@@ -1684,21 +1682,20 @@ internal static class Utility
                     || WaterSledHelper.IsSkimCommitted)
                 && WaterSledHelper.TryBuildWaterGround(player, out GroundSample shoreWaterContact))
             {
-                float feetAboveWater = GetFeetHeightAboveGround(player, ground);
+                float feetAboveLand = GetFeetHeightAboveGround(player, ground);
                 float emergentLand = WaterSledHelper.GetEmergentLandYFromRidePlane(
                     player, shoreWaterContact.WaterSurfaceY);
                 // Land found at or below the emergent-land level counts as submerged shore. Water
                 // is preferred there, unless the land is ice.
-                bool chosePartialWater = !ground.IsWaterSurface
+                bool submergedShore = !ground.IsWaterSurface
                     && ground.Point.y <= emergentLand
                     && !IsIceRideSurface(ground.Collider);
                 bool liftedToSolidFloor = !ground.IsWaterSurface
                     && (ground.Point.y > emergentLand || IsIceRideSurface(ground.Collider));
-                if ((feetAboveWater > 0.2f || chosePartialWater) && !liftedToSolidFloor)
+                if ((feetAboveLand > 0.2f || submergedShore) && !liftedToSolidFloor)
                 {
-                    float plantedTerrainY;
                     bool plantedOnLand = IsPlantedOnHeightmap(player)
-                        && TryGetTerrainHeightPublic(GetFeetPosition(player), out plantedTerrainY)
+                        && TryGetTerrainHeightPublic(GetFeetPosition(player), out float plantedTerrainY)
                         && plantedTerrainY > emergentLand;
                     // Land grounded on the heightmap stays land; water is only for skimming,
                     // not for transitions back to dry shore.
@@ -2106,15 +2103,15 @@ internal static class Utility
 
         bool iceLand = IsIceRideSurface(solid.Collider);
         // Non-ice land more than 0.25 below the liquid line is submerged and not counted as shore.
-        if (!iceLand && solid.Point.y < waterSurfaceY - 0.25f)
+        if (!iceLand && solid.Point.y < waterSurfaceY - WaterSledHelper.WadeDepth)
         {
             return false;
         }
 
         // Reject land that sits well above the feet.
-        float feetNow = GetFeetPosition(player).y;
+        float feetY = GetFeetPosition(player).y;
         // Non-ice land may be at most 0.45 above the feet; ice may be up to 2.75 above.
-        if (solid.Point.y > feetNow + (iceLand ? 2.75f : SledAirborneSeparation))
+        if (solid.Point.y > feetY + (iceLand ? 2.75f : SledAirborneSeparation))
         {
             return false;
         }
@@ -2180,9 +2177,9 @@ internal static class Utility
             return false;
         }
 
-        float gain = feet.y - terrain;
+        float feetAboveTerrain = feet.y - terrain;
         // Planted means the feet are within 0.08 below to 0.38 above the heightmap.
-        return gain >= -0.08f && gain <= SledGroundContactMax;
+        return feetAboveTerrain >= -0.08f && feetAboveTerrain <= SledGroundContactMax;
     }
 
     internal static float GetDurabilityWearBiomeMultiplier(Heightmap.Biome biome)
