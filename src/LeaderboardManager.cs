@@ -26,9 +26,9 @@ internal static class LeaderboardManager
         var lines = new List<string>(Entries.Count);
         for (var i = 0; i < Entries.Count; i++)
         {
-            var e = Entries[i];
+            var entry = Entries[i];
             // One run per line, pipe-separated, with distance, speed and jump to two decimals.
-            lines.Add($"{e.TimestampUtc}|{e.Distance:F2}|{e.MaxSpeed:F2}|{e.LongestJump:F2}");
+            lines.Add($"{entry.TimestampUtc}|{entry.Distance:F2}|{entry.MaxSpeed:F2}|{entry.LongestJump:F2}");
         }
 
         File.WriteAllLines(FilePath, lines);

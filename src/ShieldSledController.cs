@@ -583,10 +583,10 @@ internal sealed class ShieldSledController
             return;
         }
 
-        Vector3 camPos = body.position;
+        Vector3 bodyPos = body.position;
         if (_progressAnchorSince < 0f)
         {
-            _progressAnchorPos = camPos;
+            _progressAnchorPos = bodyPos;
             _progressAnchorSince = Time.time;
             _progressClaimed = 0f;
             return;
@@ -601,12 +601,12 @@ internal sealed class ShieldSledController
             return;
         }
 
-        float traveled = Utility.Flatten(camPos - _progressAnchorPos).magnitude;
+        float traveled = Utility.Flatten(bodyPos - _progressAnchorPos).magnitude;
         // Example: at 5 m/s for one second, 5 m is claimed. If the body moved under 0.35 m, the
         // window counts as pinned.
         bool pinned = _progressClaimed > 3f &&
                       traveled < 0.35f;
-        _progressAnchorPos = camPos;
+        _progressAnchorPos = bodyPos;
         _progressAnchorSince = Time.time;
         _progressClaimed = 0f;
 
@@ -630,12 +630,12 @@ internal sealed class ShieldSledController
         {
             // Pinned once: peel off and let gravity do the rest.
             _physics.PeelFromPin(player);
-            Rigidbody b = Utility.GetBody(player);
-            if (b is not null)
+            Rigidbody peeledBody = Utility.GetBody(player);
+            if (peeledBody is not null)
             {
                 // The anchor is moved to the post-peel position so the peel displacement doesn't
                 // count as travel in the next window.
-                _progressAnchorPos = b.position; // peel displacement isn't progress
+                _progressAnchorPos = peeledBody.position; // peel displacement isn't progress
             }
         }
     }
@@ -831,8 +831,7 @@ internal sealed class ShieldSledController
 
     internal void TrackArmedMomentum(Player player)
     {
-        bool armed = player is not null && IsArmed && !IsSledding;
-        if (armed)
+        if (player is not null && IsArmed && !IsSledding)
         {
             UpdateArmedMomentum(player);
         }
@@ -1143,8 +1142,7 @@ internal sealed class ShieldSledController
             return false;
         }
 
-        GroundSample activationGround = ground;
-        if (!Utility.TryGetActivationGround(player, out activationGround))
+        if (!Utility.TryGetActivationGround(player, out GroundSample activationGround))
         {
             LogActivationFailureThrottled("no ground under player");
             return false;
@@ -1273,8 +1271,7 @@ internal sealed class ShieldSledController
             return;
         }
 
-        GroundSample ground = activationGroundIn;
-        if (!Utility.TryGetActivationGround(player, out ground))
+        if (!Utility.TryGetActivationGround(player, out GroundSample ground))
         {
             Utility.TrySampleGround(player, out ground);
         }
@@ -1420,8 +1417,7 @@ internal sealed class ShieldSledController
     {
         if (IsSledding)
         {
-            bool loudWater = WaterSledHelper.ShouldEndSledForWater(player, CurrentSpeed);
-            if (loudWater)
+            if (WaterSledHelper.ShouldEndSledForWater(player, CurrentSpeed))
             {
                 WaterSledHelper.ResetSurfaceSmoothing();
                 EndSledding(player, SledEndReason.Water);
@@ -1431,10 +1427,7 @@ internal sealed class ShieldSledController
 
     private void ValidateHandShield(Player player)
     {
-        bool sling = IsShieldSledActive;
-        bool playerAlive = player is not null;
-        bool shouldValidate = sling && playerAlive;
-        if (!shouldValidate)
+        if (!IsShieldSledActive || player is null)
         {
             return;
         }
@@ -1572,14 +1565,13 @@ internal sealed class ShieldSledController
             _physics.RestoreBody(player);
             if (wasSledding)
             {
-                Vector3 carried = exitVelocity;
-                Vector3 carriedFlat = Utility.Flatten(carried);
+                Vector3 carriedFlat = Utility.Flatten(exitVelocity);
                 // The exit speed is cut so the player doesn't keep full sled speed on foot. At 20
                 // m/s flat the normal handoff is 10 m/s, while an activation reversal keeps 4 m/s
                 // and limits upward speed to 0.5 m/s.
                 Vector3 handoff = reason != SledEndReason.ActivationReversal
-                    ? carriedFlat * 0.5f + Vector3.up * carried.y
-                    : carriedFlat * 0.2f + Vector3.up * Mathf.Min(carried.y, 0.5f);
+                    ? carriedFlat * 0.5f + Vector3.up * exitVelocity.y
+                    : carriedFlat * 0.2f + Vector3.up * Mathf.Min(exitVelocity.y, 0.5f);
                 Utility.TrySetLinearVelocity(body, handoff);
 
                 // Clear the character's sliding latch and resync its move state
@@ -1599,8 +1591,7 @@ internal sealed class ShieldSledController
             if (reason == SledEndReason.ShieldBroken && ConfigManager.StumbleOnShieldBreak.Value)
             {
                 player.Stagger(Vector3.zero);
-                // body may be null here. The shown code leaves the null case to
-                // TrySetLinearVelocity.
+                // body may be null here; TrySetLinearVelocity ignores a null body.
                 Utility.TrySetLinearVelocity(body, Vector3.zero);
             }
 
