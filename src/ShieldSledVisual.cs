@@ -461,7 +461,7 @@ namespace ShieldSledding
                     continue;
                 }
 
-                if (!MultiplayerSync.Instance.TryReadRemoteState(remote, out bool active, out float heartbeat, out string shieldHint))
+                if (!MultiplayerSync.Instance.TryReadRemoteState(remote, out bool active, out _, out string shieldHint))
                 {
                     SledPose.SetActive(remote, false);
                     if (TryGetState(remote, out _))
@@ -484,8 +484,8 @@ namespace ShieldSledding
                 }
 
                 ShowRemote(remote, shieldHint);
-                bool posePose = Utility.GetPlayerZdo(remote)?.GetBool(MultiplayerSync.ZdoSledPose, false) ?? false;
-                SledPose.SetActive(remote, posePose);
+                bool sledPoseActive = Utility.GetPlayerZdo(remote)?.GetBool(MultiplayerSync.ZdoSledPose, false) ?? false;
+                SledPose.SetActive(remote, sledPoseActive);
                 if (TryGetState(remote, out VisualState remoteState) && remoteState.FeetAttach != null)
                 {
                     RunVisualUpdate(remote, remoteState);
@@ -606,8 +606,8 @@ namespace ShieldSledding
                 state.BackupValid = true;
                 CaptureHierarchyBackup(state, equipped);
                 CaptureLayers(state, equipped);
-                ItemDrop.ItemData remoteHeldItem = GetActiveShieldItem(player) ?? SledItems.ResolvePrefabItem(prefab);
-                if (SledItems.IsTwoHandedWeapon(remoteHeldItem))
+                ItemDrop.ItemData heldItem = GetActiveShieldItem(player) ?? SledItems.ResolvePrefabItem(prefab);
+                if (SledItems.IsTwoHandedWeapon(heldItem))
                 {
                     state.DetachedWeapon = SledWeaponVisual.TryCreate(player, equipped, prefab, state.FeetAttach);
                 }
@@ -1023,7 +1023,7 @@ namespace ShieldSledding
 
                 // Only mesh and skinned mesh renderers count, so particles or trails cannot
                 // stretch the extents.
-                if (!(renderer is MeshRenderer) && !(renderer is SkinnedMeshRenderer))
+                if (renderer is not MeshRenderer && renderer is not SkinnedMeshRenderer)
                 {
                     continue;
                 }
@@ -1064,7 +1064,7 @@ namespace ShieldSledding
                     continue;
                 }
 
-                if (!(renderer is MeshRenderer) && !(renderer is SkinnedMeshRenderer))
+                if (renderer is not MeshRenderer && renderer is not SkinnedMeshRenderer)
                 {
                     continue;
                 }

@@ -118,10 +118,10 @@ namespace ShieldSledding
             var offset = VisualPlacementConfig.SkiOffset(left);
             ski.SetPositionAndRotation(foot.position + up * (VisualPlacementConfig.SkiHeight - AnkleToSole) + side * offset.x + forward * offset.y,
                 Quaternion.LookRotation(up, left ? side : -side));
-            var parent = _rig.lossyScale; var hs = hand.lossyScale;
+            var rigScale = _rig.lossyScale; var handScale = hand.lossyScale;
             // Divides out the rig scale so the ski keeps the hand's world scale; e.g. hand 1 under
             // a rig at 0.5 gives local 2.
-            ski.localScale = new Vector3(SafeScale(hs.x, parent.x), SafeScale(hs.y, parent.y), SafeScale(hs.z, parent.z));
+            ski.localScale = new Vector3(SafeScale(handScale.x, rigScale.x), SafeScale(handScale.y, rigScale.y), SafeScale(handScale.z, rigScale.z));
         }
 
         /// <summary>
@@ -131,10 +131,10 @@ namespace ShieldSledding
 
         public void Dispose()
         {
-            foreach (var b in _skins)
+            foreach (var backup in _skins)
             {
-                if (!b.Renderer) continue;
-                b.Renderer.bones = b.Bones; b.Renderer.rootBone = b.Root; b.Renderer.localBounds = b.Bounds; b.Renderer.updateWhenOffscreen = b.UpdateOffscreen;
+                if (!backup.Renderer) continue;
+                backup.Renderer.bones = backup.Bones; backup.Renderer.rootBone = backup.Root; backup.Renderer.localBounds = backup.Bounds; backup.Renderer.updateWhenOffscreen = backup.UpdateOffscreen;
             }
             _skins.Clear(); _proxies.Clear();
             // Destroying the rig also destroys every proxy under it.
