@@ -1128,11 +1128,11 @@ internal static class ConfigManager
 
         if (ConfigSchemaVersion.Value < 48)
         {
-            bool atLegacyBlockScaleDefault = Mathf.Approximately(MinBlockSkillSpeedScale.Value, 0.8f) ||
+            bool atLegacyBlockScaleMin = Mathf.Approximately(MinBlockSkillSpeedScale.Value, 0.8f) ||
                 Mathf.Approximately(MinBlockSkillSpeedScale.Value, 1f);
             bool atLegacyBlockScaleMax = Mathf.Approximately(MaxBlockSkillSpeedScale.Value, 2.25f) ||
                 Mathf.Approximately(MaxBlockSkillSpeedScale.Value, 1.7f);
-            if (atLegacyBlockScaleDefault || atLegacyBlockScaleMax)
+            if (atLegacyBlockScaleMin || atLegacyBlockScaleMax)
             {
                 MinBlockSkillSpeedScale.Value = 1.35f;
                 MaxBlockSkillSpeedScale.Value = 1.9f;

@@ -347,8 +347,8 @@ namespace ShieldSledding
                 return true;
             }
 
-            if (TryGetAnyWaterSurface(player, out var surface2)
-                && Utility.GetFeetPosition(player).y < surface2 - EngageFeetAboveMax)
+            if (TryGetAnyWaterSurface(player, out var surfaceY)
+                && Utility.GetFeetPosition(player).y < surfaceY - EngageFeetAboveMax)
             {
                 ClearSkimCommit();
                 LogWaterEnd(player, "feetUnderSurface", speed);
@@ -429,8 +429,8 @@ namespace ShieldSledding
             var skimActive = _skimCommitted || CanWaterSled(speed) || CanKeepWaterSled(speed);
             var surfaceY = waterGround.WaterSurfaceY;
             // Undoes the ride-plane offset to get back the liquid height used for land decisions.
-            var calmOceanY = GetLiquidSurfaceFromRidePlane(waterGround.WaterSurfaceY);
-            var decisionLiquidY = ResolveDecisionLiquidY(player, calmOceanY);
+            var liquidSurfaceY = GetLiquidSurfaceFromRidePlane(waterGround.WaterSurfaceY);
+            var decisionLiquidY = ResolveDecisionLiquidY(player, liquidSurfaceY);
             var emergentLandY = GetEmergentLandY(decisionLiquidY);
             bool handoffToLand = false;
 
@@ -470,8 +470,8 @@ namespace ShieldSledding
             {
                 float settle;
                 // Larger offsets settle in one step; small ones move toward the plane at a capped rate.
-                bool softSettle = delta > HardSettleAbove || delta < -HardSettleBelow;
-                if (softSettle)
+                bool hardSettle = delta > HardSettleAbove || delta < -HardSettleBelow;
+                if (hardSettle)
                 {
                     settle = -delta;
                     if (belowWaterSkimSettle && settle > 0f)
@@ -538,17 +538,17 @@ namespace ShieldSledding
             if (IsInLandHandoff && skimActive)
                 _landHandoffUntil = 0f;
 
-            var surfaceAboveTerrain = surfaceY > waterGround.WaterSurfaceY + 0.02f;
+            var terrainLiftsRidePlane = surfaceY > waterGround.WaterSurfaceY + 0.02f;
             if (!IsInLandHandoff)
             {
                 // Sustain the latch on seam ticks; only frames where terrain lifts the
                 // ride plane above the water surface without an active skim are skipped.
-                var needEngage = (!surfaceAboveTerrain || _skimCommitted) || skimActive;
+                var needEngage = (!terrainLiftsRidePlane || _skimCommitted) || skimActive;
                 if (needEngage)
                 {
                     if (!_skimCommitted && skimActive)
-                        CommitSkim(calmOceanY);
-                    else if (!surfaceAboveTerrain && !_skimCommitted)
+                        CommitSkim(liquidSurfaceY);
+                    else if (!terrainLiftsRidePlane && !_skimCommitted)
                         _skimCommitted = true; // wave-chop / seam dips: reinforce, stay in water
                     // The latch is extended only at sustain speed, so a slow commit decays after
                     // 1.35 s.
@@ -1078,12 +1078,12 @@ namespace ShieldSledding
             if (float.IsNaN(surfaceY) || surfaceY <= InvalidLiquidSentinel)
                 return false;
 
-            const float maxAbove = 8f;
-            const float maxBelow = 6f;
+            const float maxBelow = 8f;
+            const float maxAbove = 6f;
             // Asymmetric window against both feet and root: the surface must lie under 6 above
             // either, and no more than 8 below the feet or 9 below the root.
-            return surfaceY > feetY - maxAbove && surfaceY < feetY + maxBelow
-                && surfaceY > rootY - 9f && surfaceY < rootY + maxBelow;
+            return surfaceY > feetY - maxBelow && surfaceY < feetY + maxAbove
+                && surfaceY > rootY - 9f && surfaceY < rootY + maxAbove;
         }
     }
 }
