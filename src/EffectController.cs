@@ -317,7 +317,7 @@ internal sealed class EffectController
         if (_sharedParticleTexture == null)
             _sharedParticleTexture = CreateSoftParticleTexture();
 
-        var white = new Color(0.92f, 0.96f, 1f, 0.55f);
+        var tint = new Color(0.92f, 0.96f, 1f, 0.55f);
         var mat = new Material(shader)
         {
             name = "ShieldSledding_ParticleMat"
@@ -328,10 +328,10 @@ internal sealed class EffectController
         if (mat.HasProperty("_MainTex"))
             mat.SetTexture("_MainTex", _sharedParticleTexture);
         if (mat.HasProperty("_Color"))
-            mat.SetColor("_Color", white);
+            mat.SetColor("_Color", tint);
         if (mat.HasProperty("_TintColor"))
-            mat.SetColor("_TintColor", white);
-        mat.color = white;
+            mat.SetColor("_TintColor", tint);
+        mat.color = tint;
 
         if (mat.HasProperty("_Mode"))
             mat.SetFloat("_Mode", 2f);
@@ -419,12 +419,9 @@ internal sealed class EffectController
             if (player == null || player == Player.m_localPlayer)
                 continue;
 
-            bool sledding;
-            float speed;
-            string shieldLabel;
             // Players with no readable sync state have their trail stopped rather than left
             // emitting.
-            if (!MultiplayerSync.Instance.TryReadRemoteState(player, out sledding, out speed, out shieldLabel))
+            if (!MultiplayerSync.Instance.TryReadRemoteState(player, out bool sledding, out float speed, out _))
             {
                 StopRemote(player);
                 continue;

@@ -34,8 +34,8 @@ internal static class SledGroundSolver
         if (WaterSledHelper.IsTickWaterSledding || WaterSledHelper.IsSkimCommitted)
         {
             // While skimming, only lift onto solid land found near the feet.
-            if (WaterSledHelper.TryGetDecisionWaterSurface(player, out var waterBeforeLand) &&
-                Utility.TryProbeSolidLandNearFeet(player, waterBeforeLand, out var waterLand))
+            if (WaterSledHelper.TryGetDecisionWaterSurface(player, out var waterSurfaceY) &&
+                Utility.TryProbeSolidLandNearFeet(player, waterSurfaceY, out var waterLand))
             {
                 var feetClearance = GetTargetFeetClearance();
                 var waterFeetHeight = Utility.GetFeetHeightAboveGround(player, waterLand);
@@ -161,11 +161,11 @@ internal static class SledGroundSolver
         // surface is a bed or arch under the skim. Correcting it would yank the player out of the
         // water.
         if (inSkimSurfaceBand &&
-            WaterSledHelper.TryGetWaterSurface(player, out var surfaceForSolid))
+            WaterSledHelper.TryGetWaterSurface(player, out var waterSurfaceY))
         {
             // Deep test: real bed or bridge arch well under the surface.
-            if (terrainHeight <= surfaceForSolid - 0.25f &&
-                feetY >= surfaceForSolid - 0.55f)
+            if (terrainHeight <= waterSurfaceY - 0.25f &&
+                feetY >= waterSurfaceY - 0.55f)
             {
                 // Genuine skim approach over an arch — do not treat probe as terrain penetration.
                 return false;

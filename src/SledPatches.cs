@@ -24,7 +24,7 @@ namespace ShieldSledding
             PatchMethod(harmony, typeof(Character), nameof(Character.UpdateGroundContact), nameof(CharacterUpdateGroundContactPrefix), nameof(CharacterUpdateGroundContactPostfix));
             PatchMethod(harmony, typeof(Character), nameof(Character.UpdateWater), nameof(CharacterUpdateWaterPrefix));
             PatchMethod(harmony, typeof(Character), nameof(Character.UnderWorldCheck), nameof(CharacterUnderWorldCheckPrefix), null, new[] { typeof(float) });
-            PatchMethod(harmony, typeof(VisEquipment), nameof(VisEquipment.UpdateEquipmentVisuals), nameof(VisEquipmentUpdateEquipmentVisualsPrefix), nameof(VisEquipmentUpdateEquipmentPostfix));
+            PatchMethod(harmony, typeof(VisEquipment), nameof(VisEquipment.UpdateEquipmentVisuals), nameof(VisEquipmentUpdateEquipmentVisualsPrefix), nameof(VisEquipmentUpdateEquipmentVisualsPostfix));
             PatchMethod(harmony, typeof(ZNetView), nameof(ZNetView.OnDestroy), nameof(ZNetViewOnDestroyPrefix));
         }
 
@@ -121,8 +121,7 @@ namespace ShieldSledding
             }
 
             // The game's jump is blocked while sledding.
-            var controller = ShieldSledController.Instance;
-            return controller is not { IsSledding: true };
+            return ShieldSledController.Instance is not { IsSledding: true };
         }
 
         private static void CharacterJumpPostfix(Character __instance)
@@ -273,8 +272,8 @@ namespace ShieldSledding
                 // holds a usable ground normal (squared length above 0.01), that contact replaces
                 // the probe's normal, point and collider so slope angle and downhill direction
                 // match what ground contact recorded.
-                var ground = Utility.TryGetSledGround(player, out var sledGround, 0.38f);
-                if (ground && player.m_lastGroundNormal.sqrMagnitude > 0.01f)
+                var hasGround = Utility.TryGetSledGround(player, out var sledGround, Utility.SledGroundContactMax);
+                if (hasGround && player.m_lastGroundNormal.sqrMagnitude > 0.01f)
                 {
                     sledGround.Normal = player.m_lastGroundNormal;
                     sledGround.Point = player.m_lastGroundPoint;
@@ -289,7 +288,7 @@ namespace ShieldSledding
                     }
                 }
 
-                SledGroundSolver.SyncCharacterMotionState(__instance, controller.SimulatedVelocity, ground);
+                SledGroundSolver.SyncCharacterMotionState(__instance, controller.SimulatedVelocity, hasGround);
                 // Returning false skips the game's own motion update, so while sledding the
                 // controller's physics alone move the player and the character's motion state is
                 // refreshed from the simulated velocity.
@@ -323,7 +322,7 @@ namespace ShieldSledding
             return false;
         }
 
-        private static void VisEquipmentUpdateEquipmentPostfix(VisEquipment __instance)
+        private static void VisEquipmentUpdateEquipmentVisualsPostfix(VisEquipment __instance)
         {
             var player = __instance.GetComponent<Player>();
             if (player == null)
@@ -379,7 +378,7 @@ namespace ShieldSledding
 
             // With no sled ground found, the game's own contact update is still skipped, so its
             // ground fields are not rewritten this frame.
-            if (!Utility.TryGetSledGround(player, out var sledGround, 0.38f))
+            if (!Utility.TryGetSledGround(player, out var sledGround, Utility.SledGroundContactMax))
             {
                 return false;
             }
@@ -397,7 +396,7 @@ namespace ShieldSledding
 
             // With 0.45 given as the separation threshold, a rider leaving the surface is reported
             // off the ground so jumps and drops aren't pinned back down.
-            bool separating = Utility.IsSeparatingFromGround(controller.SimulatedVelocity, in sledGround, 0.45f);
+            bool separating = Utility.IsSeparatingFromGround(controller.SimulatedVelocity, in sledGround, Utility.SledAirborneSeparation);
             __instance.m_groundContact = !separating;
             __instance.m_lastGroundPoint = sledGround.Point;
             var previousNormal = __instance.m_lastGroundNormal;
@@ -466,10 +465,9 @@ namespace ShieldSledding
                 return true;
             }
 
-            var controller = ShieldSledController.Instance;
             // The under-world check is skipped while sledding, since the sled sets the player's
             // position itself and can dip below terrain.
-            if (controller is { IsSledding: true })
+            if (ShieldSledController.Instance is { IsSledding: true })
             {
                 return false;
             }
@@ -544,8 +542,7 @@ namespace ShieldSledding
                 return;
             }
 
-            var controller = ShieldSledController.Instance;
-            controller?.EndSledding(player, SledEndReason.Manual);
+            ShieldSledController.Instance?.EndSledding(player, SledEndReason.Manual);
         }
     }
 }
