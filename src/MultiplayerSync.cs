@@ -47,10 +47,10 @@ internal sealed class MultiplayerSync
             return;
         }
 
-        int instance = nview.GetInstanceID();
+        int viewId = nview.GetInstanceID();
         // Add returns false for a view already seen, which stops the same RPC name being
         // registered on it twice.
-        if (!sync._registeredViews.Add(instance))
+        if (!sync._registeredViews.Add(viewId))
         {
             return;
         }
@@ -79,7 +79,7 @@ internal sealed class MultiplayerSync
                     return;
                 }
 
-                sync._remoteStates[instance] = new RemoteSledState
+                sync._remoteStates[viewId] = new RemoteSledState
                 {
                     Active = active,
                     Speed = speed,
@@ -111,10 +111,10 @@ internal sealed class MultiplayerSync
         string shield = string.Empty;
         ItemDrop.ItemData? equipped = Utility.GetEquippedShield(player);
         // When no shield is equipped, the locked shield still supplies the name.
-        ItemDrop.ItemData? locked = equipped ?? ShieldSledController.Instance?.LockedShield;
-        if (locked != null)
+        ItemDrop.ItemData? shieldItem = equipped ?? ShieldSledController.Instance?.LockedShield;
+        if (shieldItem != null)
         {
-            shield = Utility.GetShieldPrefabName(locked);
+            shield = Utility.GetShieldPrefabName(shieldItem);
         }
 
         // Unchanged state is resent at most every 0.1 s. The other conditions mark changes that
@@ -173,10 +173,10 @@ internal sealed class MultiplayerSync
         if (nview != null && nview.IsValid())
         {
             EnsureRegistered(nview);
-            int instance = nview.GetInstanceID();
+            int viewId = nview.GetInstanceID();
             // The RPC cache wins over the ZDO. The ZDO values are used only for views that have
             // not yet delivered a state message.
-            if (_remoteStates.TryGetValue(instance, out RemoteSledState state))
+            if (_remoteStates.TryGetValue(viewId, out RemoteSledState state))
             {
                 active = state.Active;
                 speed = state.Speed;
@@ -204,11 +204,11 @@ internal sealed class MultiplayerSync
             return;
         }
 
-        int instance = nview.GetInstanceID();
-        _remoteStates.Remove(instance);
+        int viewId = nview.GetInstanceID();
+        _remoteStates.Remove(viewId);
         // The view is also dropped from the registered set, so it gets new handlers if the same ID
         // shows up again.
-        _registeredViews.Remove(instance);
+        _registeredViews.Remove(viewId);
     }
 
     internal void UpdateRemotePlayers()

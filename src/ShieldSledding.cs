@@ -169,10 +169,10 @@ namespace ShieldSledding
             var bottom = layout.padding.top + rows * (layout.cellSize.y + layout.spacing.y);
             foreach (var key in keys)
             {
-                var ignored = key.m_keyTransform.GetComponent<LayoutElement>();
+                var layoutElement = key.m_keyTransform.GetComponent<LayoutElement>();
                 // Rows other add-ons placed outside the layout push the bottom past themselves so
                 // the new row does not overlap them.
-                if (ignored && ignored.ignoreLayout)
+                if (layoutElement && layoutElement.ignoreLayout)
                     bottom = Mathf.Max(bottom, -key.m_keyTransform.anchoredPosition.y +
                         key.m_keyTransform.rect.height * 0.5f + layout.spacing.y);
             }

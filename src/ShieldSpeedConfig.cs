@@ -48,11 +48,11 @@ internal static class ShieldSpeedConfig {
             string label = GetDisplayName(prefab);
             // The default factor depends on list position, so reordering VanillaShieldPrefabs
             // changes the default speeds that new config files get.
-            float planDefault = GetDefaultTierFactor(index, prefabs.Length);
+            float tierFactor = GetDefaultTierFactor(index, prefabs.Length);
             // Example: at index 10 of 21 the factor is 1 + 0.6 * 10/20 = 1.3, so Skill0 is 18 *
             // 1.3 = 23.4 and Skill100 is 25 * 1.3 = 32.5.
-            float skill0Default = RoundCoast(DefaultWoodSkill0 * planDefault);
-            float skill100Default = RoundCoast(DefaultWoodSkill100 * planDefault);
+            float skill0Default = RoundCoast(DefaultWoodSkill0 * tierFactor);
+            float skill100Default = RoundCoast(DefaultWoodSkill100 * tierFactor);
 
             Skill0Entries[prefab] = config.Bind(
                 "ShieldCoastSpeeds",

@@ -294,29 +294,29 @@ internal static class ShieldSpeedRegistry {
 
         // Underscores and '$' are removed so that tokens like "$item_shield_nord_tower" match the
         // keys below.
-        string n = name.Replace("_", string.Empty).Replace("$", string.Empty);
+        string normalized = name.Replace("_", string.Empty).Replace("$", string.Empty);
 
         // Nord set: nord_buckler / nord_tower / nord_shield must not match bare "shieldnord".
-        if (ContainsKey(n, "goldtower") || ContainsKey(n, "nordtower") || ContainsKey(n, "nordgreat")) {
+        if (ContainsKey(normalized, "goldtower") || ContainsKey(normalized, "nordtower") || ContainsKey(normalized, "nordgreat")) {
             return IndexOfPrefab("ShieldGoldTower");
         }
 
-        if (ContainsKey(n, "goldbuckler") || ContainsKey(n, "nordbuckler")) {
+        if (ContainsKey(normalized, "goldbuckler") || ContainsKey(normalized, "nordbuckler")) {
             return IndexOfPrefab("ShieldGoldBuckler");
         }
 
         // && binds tighter than ||, so the buckler and tower exclusions apply only to the bare
         // "nord" key.
-        if (ContainsKey(n, "shieldgold") || ContainsKey(n, "nordshield") || ContainsKey(n, "nord") && !ContainsKey(n, "buckler") && !ContainsKey(n, "tower")) {
+        if (ContainsKey(normalized, "shieldgold") || ContainsKey(normalized, "nordshield") || ContainsKey(normalized, "nord") && !ContainsKey(normalized, "buckler") && !ContainsKey(normalized, "tower")) {
             return IndexOfPrefab("ShieldGold");
         }
 
         // Checked before plain wood so that wood towers are not read as the small wood shield.
-        if (ContainsKey(n, "woodtower")) {
+        if (ContainsKey(normalized, "woodtower")) {
             return IndexOfPrefab("ShieldWoodTower");
         }
 
-        if (ContainsKey(n, "shieldwood") || ContainsKey(n, "wood") && ContainsKey(n, "shield") && !ContainsKey(n, "tower")) {
+        if (ContainsKey(normalized, "shieldwood") || ContainsKey(normalized, "wood") && ContainsKey(normalized, "shield") && !ContainsKey(normalized, "tower")) {
             return IndexOfPrefab("ShieldWood");
         }
 
@@ -363,8 +363,8 @@ internal static class ShieldSpeedRegistry {
         }
 
         // This is the Blocking skill factor (0..1), passed as the skill argument to GetBlockPower.
-        float attackForce = player.GetSkillFactor(Skills.SkillType.Blocking);
-        return shield.GetBlockPower(attackForce);
+        float blockingSkillFactor = player.GetSkillFactor(Skills.SkillType.Blocking);
+        return shield.GetBlockPower(blockingSkillFactor);
     }
 
     /// <summary>
@@ -435,9 +435,9 @@ internal static class ShieldSpeedRegistry {
                 continue;
             }
 
-            string? displayName = prefabGo.GetComponent<ItemDrop>()?.m_itemData?.m_shared?.m_name;
-            if (!string.IsNullOrEmpty(displayName)) {
-                TokenToPrefab[displayName] = prefab;
+            string? nameToken = prefabGo.GetComponent<ItemDrop>()?.m_itemData?.m_shared?.m_name;
+            if (!string.IsNullOrEmpty(nameToken)) {
+                TokenToPrefab[nameToken] = prefab;
             }
         }
 

@@ -108,11 +108,10 @@ internal static class ShieldWearConfig {
             float legacyDefault = GetLegacyDefaultWear(prefab);
             // Binding with the current default returns the existing file value when one is
             // present.
-            ConfigEntry<float> entry = config.Bind<float>(
+            ConfigEntry<float> entry = config.Bind(
                 "ShieldWear",
                 prefab,
-                defaultWear,
-                (ConfigDescription)null);
+                defaultWear);
 
             // Approximate comparison avoids float round-trip mismatches from the config text.
             if (Mathf.Approximately(entry.Value, legacyDefault)) {
@@ -157,7 +156,7 @@ internal static class ShieldWearConfig {
     /// </summary>
     private static void MigrateWearIfPreviousDefault(ConfigFile config, string prefab, float previousDefault) {
         float currentDefault = GetDefaultWear(prefab);
-        ConfigEntry<float> entry = config.Bind<float>("ShieldWear", prefab, currentDefault, (ConfigDescription)null);
+        ConfigEntry<float> entry = config.Bind("ShieldWear", prefab, currentDefault);
         if (Mathf.Approximately(entry.Value, previousDefault)) {
             entry.Value = currentDefault;
         }

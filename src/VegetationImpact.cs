@@ -50,7 +50,7 @@ namespace ShieldSledding
             // Reach grows with speed: 10 m/s gives 1.2 m, clamped to 0.9..2.2 m.
             var distance = Mathf.Clamp(speed * 0.12f, 0.9f, 2.2f);
 
-            var hits = Physics.SphereCastAll(center, radius, dir, distance, ~0);
+            var hits = Physics.SphereCastAll(center, radius, dir, distance, Physics.AllLayers);
             for (var i = 0; i < hits.Length; i++)
             {
                 TryHitCollider(player, hits[i].collider, hits[i].point, dir);
@@ -59,7 +59,7 @@ namespace ShieldSledding
             // A sweep misses colliders already inside the sphere at its start, so this overlap,
             // nudged 0.38 m forward, catches them.
             var overlapCenter = center + dir * (radius * 0.45f);
-            var overlaps = Physics.OverlapSphere(overlapCenter, radius, ~0);
+            var overlaps = Physics.OverlapSphere(overlapCenter, radius, Physics.AllLayers);
             for (var i = 0; i < overlaps.Length; i++)
             {
                 var col = overlaps[i];

@@ -55,14 +55,14 @@ namespace ShieldSledding
             float distance = Mathf.Clamp(speed * 0.14f, 1.00f, 2.40f);
             // A sweep starting inside a collider can miss it, so the overlap pass below catches
             // animals already touching the player.
-            RaycastHit[] hits = Physics.SphereCastAll(start, radius, dir, distance, -1);
+            RaycastHit[] hits = Physics.SphereCastAll(start, radius, dir, distance, Physics.AllLayers);
             for (int i = 0; i < hits.Length; i++)
             {
                 TryHitCollider(player, shield, hits[i].collider, hits[i].point, dir, speed);
             }
 
             Vector3 forwardCenter = start + (dir * (radius * 0.5f));
-            Collider[] overlaps = Physics.OverlapSphere(forwardCenter, radius, -1);
+            Collider[] overlaps = Physics.OverlapSphere(forwardCenter, radius, Physics.AllLayers);
             for (int i = 0; i < overlaps.Length; i++)
             {
                 Collider col = overlaps[i];
@@ -118,8 +118,7 @@ namespace ShieldSledding
                 return false;
             }
 
-            bool tamed = character.m_tamed;
-            if (tamed)
+            if (character.m_tamed)
             {
                 return false;
             }
@@ -180,7 +179,7 @@ namespace ShieldSledding
             }
 
             float now = Time.time;
-            List<int> remove = null;
+            List<int> expired = null;
             foreach (KeyValuePair<int, float> pair in RecentHits)
             {
                 if (pair.Value > now)
@@ -188,19 +187,19 @@ namespace ShieldSledding
                     continue;
                 }
 
-                if (remove == null)
+                if (expired == null)
                 {
-                    remove = new List<int>();
+                    expired = new List<int>();
                 }
 
-                remove.Add(pair.Key);
+                expired.Add(pair.Key);
             }
 
-            if (remove != null)
+            if (expired != null)
             {
-                for (var i = 0; i < remove.Count; i++)
+                for (var i = 0; i < expired.Count; i++)
                 {
-                    RecentHits.Remove(remove[i]);
+                    RecentHits.Remove(expired[i]);
                 }
             }
         }
