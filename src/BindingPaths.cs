@@ -13,7 +13,7 @@ internal static class BindingPaths
     /// Binds the game's non-public KeyCodeToPath once at type load; a missing method throws here
     /// instead of on each call.
     /// </summary>
-    private static readonly Func<KeyCode, bool, string> NativeKeyToPath = (Func<KeyCode, bool, string>)(object)(
+    private static readonly Func<KeyCode, bool, string> NativeKeyToPath = (Func<KeyCode, bool, string>)(
         typeof(ZInput).GetMethod(
             name: "KeyCodeToPath",
             bindingAttr: BindingFlags.NonPublic | BindingFlags.Static,

@@ -83,9 +83,9 @@ internal sealed class DurabilityController
 
         // Every wear source is capped at 5% of max durability per call; with a max of 0 no cap
         // applies.
-        var maxWearPerTick = shield.GetMaxDurability() * 0.05f;
-        if (maxWearPerTick > 0f)
-            wear = Mathf.Min(wear, maxWearPerTick);
+        var maxWearPerCall = shield.GetMaxDurability() * 0.05f;
+        if (maxWearPerCall > 0f)
+            wear = Mathf.Min(wear, maxWearPerCall);
 
         shield.m_durability -= wear;
 

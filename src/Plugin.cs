@@ -33,8 +33,8 @@ namespace ShieldSledding
             ConfigManager.Init(Config);
             // Visual placement settings go in their own file. With saveOnInit, that file is
             // written as soon as it is created.
-            VisualPlacementConfig.Init(new BepInEx.Configuration.ConfigFile(
-                System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "ShieldSurfer.Visuals.cfg"),
+            VisualPlacementConfig.Init(new ConfigFile(
+                Path.Combine(Paths.ConfigPath, "ShieldSurfer.Visuals.cfg"),
                 saveOnInit: true,
                 metadata: Info.Metadata));
             ShieldSpeedRegistry.Init();
@@ -48,7 +48,7 @@ namespace ShieldSledding
             _manager = new GameObject("ShieldSledding_Manager");
             _manager.AddComponent<ShieldSledManager>();
             // This keeps the manager alive across scene loads, so only OnDestroy removes it.
-            UnityEngine.Object.DontDestroyOnLoad(_manager);
+            DontDestroyOnLoad(_manager);
 
             Logger.LogInfo($"Shield Surfer v{VERSION} loaded (quality-scaled stamina drain).");
         }
@@ -58,7 +58,7 @@ namespace ShieldSledding
             SledBindings.Shutdown();
             if (_manager != null)
             {
-                UnityEngine.Object.Destroy(_manager);
+                Destroy(_manager);
                 _manager = null;
             }
             // UnpatchSelf removes only the patches registered under this GUID.
@@ -69,7 +69,7 @@ namespace ShieldSledding
 
     internal static class RecordsManager
     {
-        private static string FilePath => Path.Combine(BepInEx.Paths.ConfigPath, "ShieldSledding_Records.json");
+        private static string FilePath => Path.Combine(Paths.ConfigPath, "ShieldSledding_Records.json");
 
         internal static void SaveRun(SledRunRecord record)
         {

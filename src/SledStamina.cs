@@ -98,7 +98,7 @@ namespace ShieldSledding
                 return;
             }
 
-            int shields = 0;
+            int shieldCount = 0;
             foreach (string prefab in ShieldSpeedRegistry.VanillaShieldPrefabs)
             {
                 ItemDrop.ItemData data = db.GetItemPrefab(prefab)?.GetComponent<ItemDrop>()?.m_itemData;
@@ -118,12 +118,12 @@ namespace ShieldSledding
 
                 minimumArmor = Math.Min(minimumArmor, Math.Min(minArmor, maxArmor));
                 maximumArmor = Math.Max(maximumArmor, Math.Max(minArmor, maxArmor));
-                shields++;
+                shieldCount++;
             }
 
             // At least two shields and a non-zero spread are needed; otherwise the infinite
             // sentinels remain and the scaling falls back to the base rate.
-            calibrated = shields > 1 && maximumArmor > minimumArmor;
+            calibrated = shieldCount > 1 && maximumArmor > minimumArmor;
             if (calibrated)
             {
                 Plugin.Log?.LogInfo(string.Format(
@@ -131,7 +131,7 @@ namespace ShieldSledding
                     + "(quality 1 through max upgrades, Blocking 0).",
                     minimumArmor,
                     maximumArmor,
-                    shields));
+                    shieldCount));
             }
         }
 

@@ -16,27 +16,27 @@ namespace ShieldSledding
 
             Vector3 pos = player.transform.position;
 
-            Heightmap lastHeightmap = player.m_lastHeightmap;
-            Heightmap.Biome lastBiome = player.m_lastBiome;
+            Heightmap heightmap = player.m_lastHeightmap;
+            Heightmap.Biome biome = player.m_lastBiome;
             if (ZoneSystem.instance != null)
             {
                 Vector3 groundPos = pos;
                 // Fresh ground data is preferred over the cached player values, which may lag
                 // behind the sled.
-                ZoneSystem.instance.GetGroundData(ref groundPos, out _, out lastBiome, out _, out lastHeightmap);
+                ZoneSystem.instance.GetGroundData(ref groundPos, out _, out biome, out _, out heightmap);
             }
-            if (lastHeightmap == null)
-                lastHeightmap = Heightmap.FindHeightmap(pos);
-            if (lastHeightmap != null)
-                player.m_lastHeightmap = lastHeightmap;
+            if (heightmap == null)
+                heightmap = Heightmap.FindHeightmap(pos);
+            if (heightmap != null)
+                player.m_lastHeightmap = heightmap;
 
-            if (lastBiome != Heightmap.Biome.DeepNorth)
+            if (biome != Heightmap.Biome.DeepNorth)
                 return;
-            if (player.m_deepSnowSlowMax <= 0f || lastHeightmap == null)
+            if (player.m_deepSnowSlowMax <= 0f || heightmap == null)
                 return;
             // Snow depth is the cultivation mask scaled by max height; e.g. mask 0.5 with max 1.2
             // gives 0.6, which must exceed the start height.
-            if (lastHeightmap.GetCultivationMask(pos) * player.m_deepSnowSlowMaxHeight <= player.m_deepSnowSlowStartHeight)
+            if (heightmap.GetCultivationMask(pos) * player.m_deepSnowSlowMaxHeight <= player.m_deepSnowSlowStartHeight)
                 return;
 
             StampWalkTrail(player, pos);
@@ -55,7 +55,7 @@ namespace ShieldSledding
             if (Vector3.Distance(player.m_lastDeepSnowWalkPos, pos) <= minDist)
                 return;
 
-            GameObject stamp = UnityEngine.Object.Instantiate(walkObj, pos, player.transform.rotation);
+            GameObject stamp = Object.Instantiate(walkObj, pos, player.transform.rotation);
             // Stamps are local only; network, physics and collision parts are removed so they
             // neither sync nor block the rider.
             StripNetworkAndCollision(stamp);
@@ -67,28 +67,28 @@ namespace ShieldSledding
             if (stamp == null) return;
 
             ZNetView nv = stamp.GetComponent<ZNetView>();
-            if (nv != null) UnityEngine.Object.Destroy(nv);
+            if (nv != null) Object.Destroy(nv);
 
             ZSyncTransform sync = stamp.GetComponent<ZSyncTransform>();
-            if (sync != null) UnityEngine.Object.Destroy(sync);
+            if (sync != null) Object.Destroy(sync);
 
             Piece piece = stamp.GetComponent<Piece>();
-            if (piece != null) UnityEngine.Object.Destroy(piece);
+            if (piece != null) Object.Destroy(piece);
 
             WearNTear wnt = stamp.GetComponent<WearNTear>();
-            if (wnt != null) UnityEngine.Object.Destroy(wnt);
+            if (wnt != null) Object.Destroy(wnt);
 
             Floating fl = stamp.GetComponent<Floating>();
-            if (fl != null) UnityEngine.Object.Destroy(fl);
+            if (fl != null) Object.Destroy(fl);
 
             Rigidbody rb = stamp.GetComponent<Rigidbody>();
-            if (rb != null) UnityEngine.Object.Destroy(rb);
+            if (rb != null) Object.Destroy(rb);
 
             Collider[] colliders = stamp.GetComponentsInChildren<Collider>(true);
             for (int i = 0; i < colliders.Length; i++)
             {
                 if (colliders[i] != null)
-                    UnityEngine.Object.Destroy(colliders[i]);
+                    Object.Destroy(colliders[i]);
             }
         }
 
