@@ -24,8 +24,8 @@ internal static class BindingPaths
 
     internal static string ToPath(KeyCode key)
     {
-        // Codes from 330 up are joystick buttons, which have no path here.
-        if (key == KeyCode.None || (int)key >= 330)
+        // Codes from JoystickButton0 up are joystick buttons, which have no path here.
+        if (key == KeyCode.None || key >= KeyCode.JoystickButton0)
         {
             return string.Empty;
         }
@@ -60,7 +60,7 @@ internal static class BindingPaths
         // mouse buttons map back correctly.
         foreach (KeyCode candidate in Enum.GetValues(typeof(KeyCode)))
         {
-            if ((int)candidate >= 330)
+            if (candidate >= KeyCode.JoystickButton0)
             {
                 continue;
             }

@@ -108,7 +108,7 @@ public class ZInput
         if (!s_IsRebindActive || m_rebinding == null) return;
         foreach (KeyCode key in Enum.GetValues(typeof(KeyCode)))
         {
-            if (key == KeyCode.None || (int)key >= 330 || !Input.GetKeyDown(key)) continue;
+            if (key == KeyCode.None || key >= KeyCode.JoystickButton0 || !Input.GetKeyDown(key)) continue;
             m_pendingRebindPath = KeyCodeToPath(key, false);
             ApplyRebind(m_rebinding);
             return;
@@ -158,7 +158,7 @@ public class ZInput
     private static string KeyCodeToPath(KeyCode key, bool emptyNoneKey)
     {
         if (key == KeyCode.None) return emptyNoneKey ? "" : "<Keyboard>/None";
-        if ((int)key >= 330) return "";
+        if (key >= KeyCode.JoystickButton0) return "";
         switch (key)
         {
             case KeyCode.Mouse0: return "<Mouse>/leftButton";
